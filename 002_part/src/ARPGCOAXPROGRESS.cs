@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public class ARPGCOAXPROGRESS {
+	public int Target;
+	public float TimeStart;
+	public float Delay;
+}
