@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using ARLibrary;
 
 /// <summary>
 /// キャラクター全般を管理するマネージャ
@@ -1393,7 +1392,7 @@ public class ARPGCharacterManager
             RemoveImpact(m_ImpactBuffer[index]);
         }
 
-        foreach (var c in CharacterList)
+        foreach (var c in CharacterList.ToArray())
         {
             c.Update();
         }

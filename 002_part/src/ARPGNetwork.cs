@@ -62,7 +62,7 @@ public class ARPGNetwork : MonoBehaviour
 	public static float FPS { get { return m_FPSLatestValue; }	}
 	
 	// server url
-	static string m_GDHostingURL="https://googledrive.com/host/GDRIVE_FOLDER_ID_PLACEHOLDER/";
+	static string m_GDHostingURL=Environment.GetEnvironmentVariable("ARPG_GDHOSTING_URL") ?? "https://googledrive.com/host/GDRIVE_FOLDER_ID_PLACEHOLDER/";
 	static string m_ServerURL="http://gameserver.example/app/mh2u3/core/";
 	static string m_ServerImageURL="http://gameserver.example/app/mh2u3/images/";
 	static string m_ServerPatchURL="http://gameserver.example/app/mh2u3/patch/";

@@ -1,4 +1,3 @@
-using AR;
 using UnityEngine;
 using System.Collections.Generic;
 

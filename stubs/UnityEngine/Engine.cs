@@ -1,0 +1,90 @@
+// Stand-in for Unity's application, device and logging classes (UnityEngine): a desktop player that draws nothing;
+// the host presses keys through Input, PlayerPrefs live in memory.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13 }
+    public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
+    public enum SystemLanguage { Chinese = 6, English = 10, Japanese = 22, Korean = 23, Unknown = 42 }
+    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum AndroidActivityIndicatorStyle { DontShow = -1, Large = 0, InversedLarge = 1, Small = 2, InversedSmall = 3 }
+    public enum KeyCode { None = 0, Escape = 27, Space = 32 }
+    public enum EventType { MouseDown = 0, MouseUp = 1, KeyDown = 4, KeyUp = 5, Repaint = 7, repaint = 7, Layout = 8 }
+
+    public static class Application
+    {
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+        public static event LogCallback logMessageReceived;
+        internal static void Log(string text, LogType type)
+        {
+            Console.WriteLine(text);
+            logMessageReceived?.Invoke(text, string.Empty, type);
+        }
+
+        public static bool isEditor { get { return false; } }
+        public static bool isPlaying { get { return true; } }
+        public static RuntimePlatform platform { get { return RuntimePlatform.LinuxPlayer; } }
+        public static NetworkReachability internetReachability { get { return NetworkReachability.ReachableViaLocalAreaNetwork; } }
+        public static SystemLanguage systemLanguage { get { return SystemLanguage.English; } }
+        public static void Quit() { PlayerLoop.QuitRequested = true; }
+        public static void OpenURL(string url) { Debug.Log("Application.OpenURL : " + url); }
+        public static void LoadLevel(int index) { Debug.Log("Application.LoadLevel : " + index); }
+    }
+
+    public static class Debug
+    {
+        public static void Log(object message) { Application.Log(Convert.ToString(message), LogType.Log); }
+        public static void LogWarning(object message) { Application.Log(Convert.ToString(message), LogType.Warning); }
+        public static void LogError(object message) { Application.Log(Convert.ToString(message), LogType.Error); }
+        public static void LogException(Exception exception) { Application.Log(exception.ToString(), LogType.Exception); }
+    }
+
+    public static class Screen
+    {
+        public static int width { get; private set; } = 960;
+        public static int height { get; private set; } = 640;
+        public static void SetResolution(int w, int h, bool fullscreen) { width = w; height = h; }
+    }
+
+    public static class Input
+    {
+        static readonly HashSet<KeyCode> s_Released = new HashSet<KeyCode>();
+        // The host releases a key: GetKeyUp answers true for it during the next frame.
+        public static void ReleaseKey(KeyCode key) { s_Released.Add(key); }
+        public static bool GetKeyUp(KeyCode key) { return s_Released.Contains(key); }
+        internal static void EndFrame() { s_Released.Clear(); }
+    }
+
+    public class Event
+    {
+        public static Event current { get; internal set; } = new Event();
+        public EventType type = EventType.Layout;
+    }
+
+    public static class SystemInfo
+    {
+        public static string deviceName { get { return Environment.MachineName; } }
+        public static string deviceUniqueIdentifier { get { return Environment.MachineName + "-" + Environment.UserName; } }
+    }
+
+    public static class Handheld
+    {
+        public static void SetActivityIndicatorStyle(AndroidActivityIndicatorStyle style) { }
+        public static void StartActivityIndicator() { }
+        public static void StopActivityIndicator() { }
+    }
+
+    public static class PlayerPrefs
+    {
+        static readonly Dictionary<string, object> s_Values = new Dictionary<string, object>();
+        public static bool HasKey(string key) { return s_Values.ContainsKey(key); }
+        public static void DeleteKey(string key) { s_Values.Remove(key); }
+        public static void DeleteAll() { s_Values.Clear(); }
+        public static void SetInt(string key, int value) { s_Values[key] = value; }
+        public static void SetString(string key, string value) { s_Values[key] = value; }
+        public static int GetInt(string key, int defaultValue = 0) { object v; return s_Values.TryGetValue(key, out v) && v is int i ? i : defaultValue; }
+        public static string GetString(string key, string defaultValue = "") { object v; return s_Values.TryGetValue(key, out v) && v is string s ? s : defaultValue; }
+    }
+}
