@@ -7,11 +7,10 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 // What the tests share: the game-server stand-in on 127.0.0.1 (the client's bootstrap setting points at it before
-// anything reads it), the player loop driven frame by frame, and one login of the client.
+// anything reads it), the player loop driven frame by frame, and the client's login.
 public static class Game
 {
 	public static GameServerStandIn.GameServer Server { get; private set; }
-	static bool s_LoggedIn;
 
 	[ModuleInitializer]
 	internal static void StartServer()
@@ -43,30 +42,36 @@ public static class Game
 		return false;
 	}
 
+	// Runs frames in real time (the network and the lobby's timed popups need it) until done() holds.
+	public static bool Wait(Func<bool> done, float seconds = 30)
+	{
+		var deadline = DateTime.Now.AddSeconds(seconds);
+		while (!done() && DateTime.Now < deadline)
+		{
+			PlayerLoop.Frame(1f / 30f);
+			System.Threading.Thread.Sleep(1);
+		}
+		return done();
+	}
+
 	// Runs the client's packets until the network is idle; the result is LatestPacketIsSucceeded.
 	public static bool Send(Action packets)
 	{
 		packets();
-		var deadline = DateTime.Now.AddSeconds(20);
-		while (ARPGNetwork.IsNetworkBusy && DateTime.Now < deadline)
-		{
-			PlayerLoop.Frame(1f / 30f);
-			System.Threading.Thread.Sleep(2);
-		}
-		Assert.False(ARPGNetwork.IsNetworkBusy, "the network never became idle");
+		Assert.True(Wait(() => !ARPGNetwork.IsNetworkBusy), "the network never became idle");
 		return ARPGNetwork.LatestPacketIsSucceeded;
 	}
 
-	// The client logged in once per run as the lobby does it: the server's address, then login and DB.
-	public static void LogIn()
+	// The client logs in as the lobby does it: the server's address, then login and DB. The server keeps an account
+	// per device ID, and a new one starts from its new-account data.
+	public static void LogIn(string account = "player")
 	{
-		if (s_LoggedIn) return;
+		PlayerPrefs.SetString("##test12_uuid", account);
 		Assert.True(Send(ARPGNetwork.SendPacket_GameServerURL));
 		Assert.True(Send(() =>
 		{
 			ARPGNetwork.SendPacket_Login(SystemInfo.deviceName, "none", string.Empty, string.Empty);
 			ARPGNetwork.SendPacket_DownloadDB();
 		}), ARPGNetwork.LatestPacketMessage);
-		s_LoggedIn = true;
 	}
 }

@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
-static class Program
+public static class Program
 {
     static GameObject UI(string name, GameObject parent, params Type[] components)
     {
@@ -40,13 +40,9 @@ static class Program
         }
     }
 
-    static int Main()
+    // The objects that the lobby's start and a stage's start read, as the lobby scene holds them.
+    public static SceneLobby03 BuildLobbyScene()
     {
-        var server = GameServerStandIn.GameServer.Start();
-        Environment.SetEnvironmentVariable("ARPG_GDHOSTING_URL", server.BootstrapUrl);
-        PlayerPrefs.SetInt("SETUP_VERSION", 1); // a returning player: the language is chosen
-        PlayerPrefs.SetInt("LANGUAGE", (int)SystemLanguage.English);
-
         var cameraObject = new GameObject("Main Camera", typeof(Camera), typeof(AudioSource));
         var jukebox = new GameObject("JukeBox", typeof(AudioSource));
         var canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas));
@@ -78,6 +74,18 @@ static class Program
         lobby.m_UI3DCamera = ui3dCamera.GetComponent<Camera>();
         lobby.m_LobbyAssemble = assemble;
         lobby.m_JukeBox = jukebox.GetComponent<AudioSource>();
+        return lobby;
+    }
+
+    static int Main()
+    {
+        var server = GameServerStandIn.GameServer.Start();
+        Environment.SetEnvironmentVariable("ARPG_GDHOSTING_URL", server.BootstrapUrl);
+        PlayerPrefs.SetInt("SETUP_VERSION", 1); // a returning player: the language is chosen
+        PlayerPrefs.SetInt("LANGUAGE", (int)SystemLanguage.English);
+
+        var lobby = BuildLobbyScene();
+        var processObject = lobby.m_Process01.gameObject;
 
         bool ok = Run(() => Time.frameCount > 2 && !lobby.IsDownloadingPacketNow() && !ARPGNetwork.IsNetworkBusy, 3000);
         PrintState("logged in" + (ok ? string.Empty : " (timed out)"));

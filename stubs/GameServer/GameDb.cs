@@ -19,8 +19,6 @@ public class GameDb
 	{
 		GameDb db = new GameDb();
 		JsonElement root = JsonDocument.Parse(json).RootElement;
-		if (root.ValueKind != JsonValueKind.Object)
-			throw new FormatException("json_db is not a JSON object");
 		foreach (JsonProperty p in root.EnumerateObject()) {
 			if (p.Name == "version") { db.Version = p.Value; continue; }
 			if (p.Name == "width" || p.Name == "height") continue;
@@ -36,11 +34,6 @@ public class GameDb
 			}
 		}
 		return db;
-	}
-
-	public bool Has(int id, string column)
-	{
-		return Find(id, column, out _);
 	}
 
 	// 0 when the row or column is missing or not a number.

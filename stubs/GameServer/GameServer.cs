@@ -37,7 +37,6 @@ public class GameServer
 		public List<List<int>> world = new List<List<int>>();
 		public List<int> party = new List<int>();
 		public int silver, gold, stage_max, stage_now;
-		public bool playing;
 	}
 
 	class Refusal : Exception
@@ -48,7 +47,7 @@ public class GameServer
 	readonly HttpListener listener = new HttpListener();
 	readonly object gate = new object();
 	readonly Dictionary<string, Account> accounts = new Dictionary<string, Account>();
-	readonly GameDb db = new GameDb();
+	readonly GameDb db;
 	readonly string dbText;
 	readonly string newAccountText;
 
@@ -60,11 +59,8 @@ public class GameServer
 		BaseUrl = "http://127.0.0.1:" + port + "/";
 		listener.Prefixes.Add(BaseUrl);
 		newAccountText = File.ReadAllText(Path.Combine(Here, "newaccount.json"));
-		string dbPath = Path.Combine(Here, "gamedata", "json_db.txt");
-		if (File.Exists(dbPath)) {
-			dbText = File.ReadAllText(dbPath).Trim();
-			db = GameDb.Parse(dbText);
-		}
+		dbText = File.ReadAllText(Path.Combine(Here, "gamedata", "json_db.txt"));
+		db = GameDb.Parse(dbText);
 	}
 
 	public static GameServer Start(int port = 0)
@@ -155,28 +151,14 @@ public class GameServer
 		return ms.ToArray();
 	}
 
-	// Unity's WWWForm: application/x-www-form-urlencoded, or multipart/form-data when it carries binary data.
+	// Unity's WWWForm, as the client sends it: application/x-www-form-urlencoded.
 	static Dictionary<string, string> ReadForm(HttpListenerRequest req)
 	{
-		MemoryStream ms = new MemoryStream();
-		req.InputStream.CopyTo(ms);
-		string body = Encoding.UTF8.GetString(ms.ToArray());
 		Dictionary<string, string> form = new Dictionary<string, string>();
-		Match boundary = Regex.Match(req.ContentType ?? "", "multipart/form-data.*boundary=\"?([^\";]+)\"?", RegexOptions.IgnoreCase);
-		if (boundary.Success) {
-			foreach (string part in body.Split("--" + boundary.Groups[1].Value)) {
-				int split = part.IndexOf("\r\n\r\n");
-				Match name = Regex.Match(part, "name=\"([^\"]*)\"");
-				if (split < 0 || !name.Success) continue;
-				string value = part.Substring(split + 4);
-				form[name.Groups[1].Value] = value.EndsWith("\r\n") ? value.Substring(0, value.Length - 2) : value;
-			}
-		} else {
-			foreach (string pair in body.Split('&', StringSplitOptions.RemoveEmptyEntries)) {
-				int eq = pair.IndexOf('=');
-				string key = WebUtility.UrlDecode(eq < 0 ? pair : pair.Substring(0, eq));
-				form[key] = eq < 0 ? "" : WebUtility.UrlDecode(pair.Substring(eq + 1));
-			}
+		using StreamReader reader = new StreamReader(req.InputStream, Encoding.UTF8);
+		foreach (string pair in reader.ReadToEnd().Split('&', StringSplitOptions.RemoveEmptyEntries)) {
+			int eq = pair.IndexOf('=');
+			form[WebUtility.UrlDecode(eq < 0 ? pair : pair.Substring(0, eq))] = eq < 0 ? "" : WebUtility.UrlDecode(pair.Substring(eq + 1));
 		}
 		return form;
 	}
@@ -219,18 +201,12 @@ public class GameServer
 
 	string DownloadDb()
 	{
-		if (dbText == null) return Encoding.UTF8.GetString(Refused("the server has no game DB (gamedata/json_db.txt)"));
-		JsonElement v = db.Version;
-		string version = v.ValueKind == JsonValueKind.Undefined ? "0" : v.GetRawText();
-		if (v.ValueKind == JsonValueKind.Number && v.TryGetDouble(out double d) && d == Math.Floor(d) && Math.Abs(d) < 1e15)
-			version = ((long)d).ToString(CultureInfo.InvariantCulture);
-		return "{\"result\":true,\"time\":" + Now() + ",\"version\":" + version + ",\"gamedb\":" + dbText + "}";
+		return "{\"result\":true,\"time\":" + Now() + ",\"version\":" + db.Version.GetRawText() + ",\"gamedb\":" + dbText + "}";
 	}
 
 	JsonObject Confirm(Dictionary<string, string> f)
 	{
 		string device = Field(f, "deviceid");
-		if (string.IsNullOrEmpty(device)) throw new Refusal("no deviceid");
 		if (!accounts.TryGetValue(device, out Account a)) {
 			a = NewAccount();
 			accounts[device] = a;
@@ -253,18 +229,13 @@ public class GameServer
 	{
 		Account a = FindAccount(f);
 		int stage = IntField(f, "stage");
-		List<int> party = IntList(JsonField(f, "party")).Distinct().ToList();
-		if (stage <= 0) throw new Refusal("no such stage: " + stage);
+		List<int> party = IntList(JsonField(f, "party"));
 		if (stage > a.stage_max) throw new Refusal("stage " + stage + " is not open yet (stage_max " + a.stage_max + ")");
-		foreach (int id in party)
-			if (!a.chars.ContainsKey(id)) throw new Refusal("character " + id + " is not in this account");
-		long now = Now();
 		a.stage_now = stage;
 		a.party = party;
-		a.playing = true;
 		JsonObject r = Ok();
 		r["stage_now"] = stage;
-		r["stage_now_time_started"] = now;
+		r["stage_now_time_started"] = Now();
 		r["character_list"] = CharList(a, party);
 		return r;
 	}
@@ -274,11 +245,9 @@ public class GameServer
 		Account a = FindAccount(f);
 		int stage = IntField(f, "stage");
 		bool win = IntField(f, "win") != 0;
-		JsonObject hp = JsonField(f, "hitpoint") as JsonObject ?? throw new Refusal("hitpoint is not a JSON object");
-		if (!a.playing || stage != a.stage_now) throw new Refusal("stage " + stage + " was not started (newstage first)");
-		foreach (KeyValuePair<string, JsonNode> kv in hp) {
-			if (!int.TryParse(kv.Key, out int id) || !a.party.Contains(id)) continue;
-			Character c = a.chars[id];
+		if (stage != a.stage_now) throw new Refusal("stage " + stage + " was not started (newstage first)");
+		foreach (KeyValuePair<string, JsonNode> kv in JsonField(f, "hitpoint").AsObject()) {
+			Character c = a.chars[int.Parse(kv.Key)];
 			c.hitpoint = (int)Math.Clamp(Number(kv.Value), 0, HitpointMax(c));
 		}
 		JsonObject just = new JsonObject();
@@ -293,7 +262,6 @@ public class GameServer
 			int at = flat.IndexOf(stage);
 			if (stage == a.stage_max && at >= 0 && at + 1 < flat.Count) a.stage_max = flat[at + 1];
 		}
-		a.playing = false;
 		JsonObject r = Ok();
 		r["silver"] = a.silver;
 		r["gold"] = a.gold;
@@ -311,23 +279,19 @@ public class GameServer
 		Account a = FindAccount(f);
 		Character c = FindCharacter(a, IntField(f, "char_classid"));
 		int skill1 = IntField(f, "skill1"), skill2 = IntField(f, "skill2");
-		JsonObject passive = JsonField(f, "passive_skills") as JsonObject ?? throw new Refusal("passive_skills is not a JSON object");
 		// priced as SceneLobby03.GetSpentMoneyToUpgradePassiveSkill_ForUI prices it
 		Dictionary<int, int> add = new Dictionary<int, int>();
 		int cost = 0;
-		foreach (KeyValuePair<string, JsonNode> kv in passive) {
-			if (!int.TryParse(kv.Key, out int skill) || skill <= 0) throw new Refusal("bad passive skill id: " + kv.Key);
-			int levels = (int)Number(kv.Value);
-			if (levels < 0) throw new Refusal("cannot lower passive skill " + skill);
-			int now = Math.Max(0, c.passive.GetValueOrDefault(skill));
+		foreach (KeyValuePair<string, JsonNode> kv in JsonField(f, "passive_skills").AsObject()) {
+			int skill = int.Parse(kv.Key), levels = (int)Number(kv.Value);
+			int now = c.passive.GetValueOrDefault(skill);
 			for (int it = 0; it < levels; it++) cost += (now + it) * SkillLevelCost;
 			add[skill] = levels;
 		}
 		if (a.silver < cost) throw new Refusal("not enough silver: the skills cost " + cost + ", you have " + a.silver);
 		a.silver -= cost;
-		foreach (KeyValuePair<int, int> kv in add)
-			if (kv.Value > 0) c.passive[kv.Key] = Math.Max(0, c.passive.GetValueOrDefault(kv.Key)) + kv.Value;
-		c.skills = new[] { skill1, skill2 }.Where(s => s != 0).Distinct().ToList();
+		foreach (KeyValuePair<int, int> kv in add) c.passive[kv.Key] = c.passive.GetValueOrDefault(kv.Key) + kv.Value;
+		c.skills = new[] { skill1, skill2 }.Where(s => s != 0).ToList();
 		JsonObject r = Ok();
 		r["silver"] = a.silver;
 		r["character_list"] = CharList(a, new[] { c.classid });
@@ -340,13 +304,11 @@ public class GameServer
 		Character c = FindCharacter(a, IntField(f, "char_classid"));
 		int[] equip = (int[])c.equip.Clone();
 		foreach (int item in IntList(JsonField(f, "equiplist_classid"))) {
-			if (item <= 0) throw new Refusal("bad item id: " + item);
 			int worn = Array.IndexOf(equip, item);
 			if (worn >= 0) { equip[worn] = 0; continue; }
 			if (a.inventory.GetValueOrDefault(item) <= 0) throw new Refusal("you do not own item " + item);
 			if (!db.Ints(item, "equip_class").Contains(c.classid)) throw new Refusal("item " + item + " cannot be worn by " + c.classid);
-			string type = (db.Text(item, "char_type") ?? "").Trim().ToLowerInvariant();
-			int slot = Array.IndexOf(SlotTypes, type == "sheild" ? "shield" : type);
+			int slot = Array.IndexOf(SlotTypes, db.Text(item, "char_type"));
 			if (slot < 0) throw new Refusal("item " + item + " is not equipment");
 			equip[slot] = item;
 		}
@@ -361,7 +323,6 @@ public class GameServer
 		Account a = FindAccount(f);
 		int item = IntField(f, "sell_classid"), qty = IntField(f, "sell_qty");
 		int held = a.inventory.GetValueOrDefault(item);
-		if (qty <= 0) throw new Refusal("bad quantity: " + qty);
 		if (qty > held) throw new Refusal("cannot sell " + qty + " of item " + item + ": you have " + held);
 		SetQuantity(a, item, held - qty);
 		a.silver += (int)(db.Number(item, "sell_price") * qty);
@@ -420,8 +381,7 @@ public class GameServer
 
 	Account FindAccount(Dictionary<string, string> f)
 	{
-		string device = Field(f, "deviceid");
-		if (device == null || !accounts.TryGetValue(device, out Account a))
+		if (!accounts.TryGetValue(Field(f, "deviceid"), out Account a))
 			throw new Refusal("unknown account: log in (confirm) first");
 		return a;
 	}
@@ -535,33 +495,22 @@ public class GameServer
 
 	static int IntField(Dictionary<string, string> f, string name)
 	{
-		if (!int.TryParse(Field(f, name)?.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int v))
-			throw new Refusal("missing or bad field: " + name);
-		return v;
+		return int.Parse(Field(f, name), CultureInfo.InvariantCulture);
 	}
 
 	static JsonNode JsonField(Dictionary<string, string> f, string name)
 	{
-		try {
-			return JsonNode.Parse(Field(f, name) ?? throw new Refusal("missing field: " + name));
-		} catch (JsonException) {
-			throw new Refusal("field " + name + " is not JSON");
-		}
+		return JsonNode.Parse(Field(f, name));
 	}
 
 	static List<int> IntList(JsonNode node)
 	{
-		if (node is not JsonArray array) throw new Refusal("expected a JSON list of numbers");
-		return array.Select(n => (int)Number(n)).ToList();
+		return node.AsArray().Select(n => (int)Number(n)).ToList();
 	}
 
 	static double Number(JsonNode node)
 	{
-		if (node is JsonValue v) {
-			if (v.TryGetValue(out double d)) return d;
-			if (v.TryGetValue(out string s) && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out d)) return d;
-		}
-		return 0;
+		return node.GetValue<double>();
 	}
 	#endregion
 }
