@@ -17,9 +17,11 @@ namespace UnityEngine
 
         public static bool QuitRequested { get; internal set; }
 
-        // Runs one frame of `step` seconds of real time (game time advances by step * Time.timeScale).
+        // Runs one frame of `step` seconds of real time (game time advances by step * Time.timeScale); none after
+        // Application.Quit().
         public static void Frame(float step = 1f / 30f)
         {
+            if (QuitRequested) return;
             Time.Advance(step);
             RunPendingStarts();
             if (Time.deltaTime > 0) Broadcast("FixedUpdate");
@@ -31,8 +33,12 @@ namespace UnityEngine
             Event.current = new Event { type = EventType.Repaint };
             Broadcast("OnGUI");
             Event.current = new Event();
-            foreach (var o in s_PendingDestroy.ToArray()) o.DestroyNow();
-            s_PendingDestroy.Clear();
+            while (s_PendingDestroy.Count > 0)
+            {
+                var destroyed = s_PendingDestroy.ToArray();
+                s_PendingDestroy.Clear();
+                foreach (var o in destroyed) o.DestroyNow();
+            }
             Input.EndFrame();
         }
 
