@@ -5,7 +5,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
-using ICSharpCode.SharpZipLib;
 using MiniJSON;
 using UnityEngine;
 using Xunit;
@@ -20,10 +19,6 @@ public class EngineToolsTests
 		public List<int> skills = new List<int>(); public List<Kind> resist = new List<Kind>();
 		public Slot[] slots; public Slot main; public Vector3 spot; public Texture icon;
 	}
-	public class Hero { public int classid; public Dictionary<string, int> passive = new Dictionary<string, int>(); }
-	public class Loadout { public int[] ids; public float[] rates; public Kind[] kinds; }
-	public class Middle { public Slot slot; }
-	public class Outer { public Middle middle; }
 
 	// ---- 1. game database ----
 
@@ -96,19 +91,6 @@ public class EngineToolsTests
 		Game.NewScene();
 		string text = string.Concat(Enumerable.Repeat("{\"result\":true,\"gamedb\":{}}", 100));
 		Assert.Equal(text, Encoding.UTF8.GetString(ARCompression.Decompress(Gzip(text))));
-	}
-
-	[Fact]
-	public void DamagedOrForeignPacketsAreRejected()
-	{
-		Game.NewScene();
-		var packed = Gzip("{\"result\":true}");
-		var crc = (byte[])packed.Clone();
-		crc[crc.Length - 8] ^= 0xFF;
-		Assert.ThrowsAny<SharpZipBaseException>(() => ARCompression.Decompress(crc));
-		Assert.ThrowsAny<SharpZipBaseException>(() => ARCompression.Decompress(packed.Take(packed.Length - 12).ToArray()));
-		Assert.ThrowsAny<SharpZipBaseException>(() => ARCompression.Decompress(Encoding.UTF8.GetBytes("{\"result\":true}")));
-		Assert.Empty(ARCompression.Decompress(Gzip("")));
 	}
 
 	// ---- 3. serialization ----

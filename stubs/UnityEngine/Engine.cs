@@ -5,24 +5,15 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13 }
-    public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
-    public enum SystemLanguage { Chinese = 6, English = 10, Japanese = 22, Korean = 23, Unknown = 42 }
-    public enum LogType { Error, Assert, Warning, Log, Exception }
-    public enum AndroidActivityIndicatorStyle { DontShow = -1, Large = 0, InversedLarge = 1, Small = 2, InversedSmall = 3 }
-    public enum KeyCode { None = 0, Escape = 27, Space = 32 }
-    public enum EventType { MouseDown = 0, MouseUp = 1, KeyDown = 4, KeyUp = 5, Repaint = 7, repaint = 7, Layout = 8 }
+    public enum RuntimePlatform { IPhonePlayer = 8, Android = 11, LinuxPlayer = 13 }
+    public enum NetworkReachability { NotReachable, ReachableViaLocalAreaNetwork = 2 }
+    public enum SystemLanguage { English = 10, Japanese = 22, Korean = 23, Unknown = 42 }
+    public enum AndroidActivityIndicatorStyle { Large = 0 }
+    public enum KeyCode { Escape = 27 }
+    public enum EventType { Repaint = 7, repaint = 7, Layout = 8 }
 
     public static class Application
     {
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-        public static event LogCallback logMessageReceived;
-        internal static void Log(string text, LogType type)
-        {
-            Console.WriteLine(text);
-            logMessageReceived?.Invoke(text, string.Empty, type);
-        }
-
         public static bool isEditor { get { return false; } }
         public static bool isPlaying { get { return true; } }
         public static RuntimePlatform platform { get { return RuntimePlatform.LinuxPlayer; } }
@@ -35,10 +26,10 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) { Application.Log(Convert.ToString(message), LogType.Log); }
-        public static void LogWarning(object message) { Application.Log(Convert.ToString(message), LogType.Warning); }
-        public static void LogError(object message) { Application.Log(Convert.ToString(message), LogType.Error); }
-        public static void LogException(Exception exception) { Application.Log(exception.ToString(), LogType.Exception); }
+        public static void Log(object message) { Console.WriteLine(message); }
+        public static void LogWarning(object message) { Console.WriteLine(message); }
+        public static void LogError(object message) { Console.Error.WriteLine(message); }
+        public static void LogException(Exception exception) { Console.Error.WriteLine(exception); }
     }
 
     public static class Screen
@@ -81,7 +72,6 @@ namespace UnityEngine
         static readonly Dictionary<string, object> s_Values = new Dictionary<string, object>();
         public static bool HasKey(string key) { return s_Values.ContainsKey(key); }
         public static void DeleteKey(string key) { s_Values.Remove(key); }
-        public static void DeleteAll() { s_Values.Clear(); }
         public static void SetInt(string key, int value) { s_Values[key] = value; }
         public static void SetString(string key, string value) { s_Values[key] = value; }
         public static int GetInt(string key, int defaultValue = 0) { object v; return s_Values.TryGetValue(key, out v) && v is int i ? i : defaultValue; }

@@ -62,7 +62,6 @@ namespace UnityEngine
         internal bool m_ActiveSelf = true;
         internal bool m_IsAsset; // a template loaded from Resources: outside the scene, never run
         public string tag = "Untagged";
-        public int layer;
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, new Type[0]) { }
@@ -114,7 +113,6 @@ namespace UnityEngine
         }
         public T GetComponent<T>() { return (T)(object)GetComponent(typeof(T)); }
         public Component[] GetComponents(Type type) { return Collect(type, false, false).ToArray(); }
-        public T[] GetComponents<T>() { return Cast<T>(Collect(typeof(T), false, false)); }
         public Component GetComponentInChildren(Type type, bool includeInactive = false)
         {
             var list = Collect(type, true, includeInactive);
@@ -218,7 +216,6 @@ namespace UnityEngine
     {
         bool m_Enabled = true;
         public bool enabled { get { return m_Enabled; } set { m_Enabled = value; } }
-        public bool isActiveAndEnabled { get { return m_Enabled && m_GameObject.activeInHierarchy; } }
     }
 
     public class MonoBehaviour : Behaviour
@@ -231,7 +228,6 @@ namespace UnityEngine
             var m = PlayerLoop.FindMessage(GetType(), methodName);
             return m == null ? null : StartCoroutine((IEnumerator)m.Invoke(this, null));
         }
-        public void StopAllCoroutines() { PlayerLoop.StopCoroutines(this); }
     }
 
     public class YieldInstruction { }

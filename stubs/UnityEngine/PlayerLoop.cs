@@ -181,21 +181,18 @@ namespace UnityEngine
     {
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
-        public static float unscaledTime { get; private set; }
-        public static float realtimeSinceStartup { get { return unscaledTime; } }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
 
         internal static void Advance(float step)
         {
             frameCount++;
-            unscaledTime += step;
             deltaTime = step * timeScale;
             time += deltaTime;
         }
         internal static void Reset()
         {
-            time = deltaTime = unscaledTime = 0;
+            time = deltaTime = 0;
             timeScale = 1f;
         }
     }
@@ -220,7 +217,6 @@ namespace UnityEngine
             var go = new GameObject(src.name, src.transform is RectTransform, false);
             go.m_ActiveSelf = src.m_ActiveSelf;
             go.tag = src.tag;
-            go.layer = src.layer;
             map[src] = go;
             var tr = go.transform;
             tr.localPosition = src.transform.localPosition;
