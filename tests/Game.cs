@@ -31,17 +31,6 @@ public static class Game
 		for (int it = 0; it < count; it++) PlayerLoop.Frame(step);
 	}
 
-	// Runs frames until done() holds; false when maxFrames pass first.
-	public static bool RunUntil(Func<bool> done, int maxFrames = 3000, float step = 1f / 30f)
-	{
-		for (int it = 0; it < maxFrames; it++)
-		{
-			PlayerLoop.Frame(step);
-			if (done()) return true;
-		}
-		return false;
-	}
-
 	// Runs frames in real time (the network and the lobby's timed popups need it) until done() holds.
 	public static bool Wait(Func<bool> done, float seconds = 30)
 	{

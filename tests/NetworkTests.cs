@@ -19,7 +19,7 @@ public class NetworkTests
 		// the rule and the notice as the lobby downloads them
 		var rule = new WWW(ARPGNetwork.ServerURL + "json/_gamerule.bin.txt");
 		var notice = new WWW(ARPGNetwork.GDHostingURL + "test12_notice_u3.txt");
-		Assert.True(Game.RunUntil(() => rule.isDone && notice.isDone, 100000));
+		Assert.True(Game.Wait(() => rule.isDone && notice.isDone));
 		var rules = (Dictionary<string, object>)MiniJSON.Json.Deserialize(Encoding.ASCII.GetString(ARCompression.Decompress(rule.bytes)));
 		Assert.True(rules.ContainsKey("111010"));
 		Assert.StartsWith("Welcome", notice.text);
