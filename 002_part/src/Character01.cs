@@ -252,6 +252,14 @@ public class Character01
     }
 
     /// <summary>
+    /// 水平方向に向ける
+    /// </summary>
+    void FaceTo(Vector3 direction)
+    {
+        SetRotation(Mathf.Atan2(direction.z, -direction.x) * Mathf.Rad2Deg - 90);
+    }
+
+    /// <summary>
     /// 移動（bIgnoreGrid が false なら空いている地面にだけ）
     /// </summary>
     public void AddPosition(Vector3 delta, bool bIgnoreGrid)
@@ -355,7 +363,7 @@ public class Character01
             Vector3 v = enemy.GetPosition() - GetPosition();
             if (dist - enemy.GetSizeRadius() <= DB.GetDBNumber(m_NormalSkill, "atkrange"))
             {
-                SetRotation(Mathf.Atan2(v.z, -v.x) * Mathf.Rad2Deg - 90);
+                FaceTo(v);
                 if (Time.time >= m_TimeNextAttack)
                 {
                     m_TimeNextAttack = Time.time + 1.0f / Mathf.Max(0.1f, AttackSpeed * (1.0f + effect.attackSpeedBonus));
@@ -375,7 +383,7 @@ public class Character01
             Vector3 pos, direction;
             m_Pathway.ComputePosition(m_PathwayProgress, true, out pos, out direction);
             m_Transform.position = new Vector3(pos.x, 0, pos.z);
-            SetRotation(Mathf.Atan2(direction.z, -direction.x) * Mathf.Rad2Deg - 90);
+            FaceTo(direction);
         }
         else if (m_FormationLeader != null && !m_FormationLeader.IsDead())
         {
@@ -426,7 +434,7 @@ public class Character01
         Vector3 v = goal - GetPosition();
         v.y = 0;
         if (v.magnitude <= 0.0001f) { return; }
-        SetRotation(Mathf.Atan2(v.z, -v.x) * Mathf.Rad2Deg - 90);
+        FaceTo(v);
         m_Velocity = v.normalized * speed;
     }
 
