@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -36,6 +37,18 @@ public class ProcessTests
 		Assert.Equal(111020, ARPGNetwork.StageMaxClassID);
 		Assert.Equal(0, Characters());
 		Assert.Equal(1f, Time.timeScale);
+	}
+
+	// The straight way clips the rock's corner at (14, 20): the hero goes round it through the battle's own routes.
+	[Fact]
+	public void AHeroGoesRoundStage01sRockToItsEnemy()
+	{
+		var process = StartBattle(LobbyTests.StartLobby("process-rock"), new[] { 30001 }, new int[0]);
+		var manager = (ARPGCharacterManager)typeof(ARPGProcess01).GetField("m_CharacterManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(process);
+		manager.CharacterList[0].GetTransform().position = new Vector3(15.5f, 0, 17);
+		var enemy = manager.Create(50001, 2, 15.5f, 25.5f, 0);
+		Game.Frames(90);
+		Assert.True(enemy.StatusHP < enemy.StatusHPMax);
 	}
 
 	[Fact]

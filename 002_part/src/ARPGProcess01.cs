@@ -159,15 +159,25 @@ public class ARPGProcess01 : MonoBehaviour {
 		PlaySoundClip(names[(int)(Random.value * names.Length * 0.99999f)], volume);
 	}
 
-	// @ grid along the segment
+	// @ every grid cell the segment passes through, both cells beside a corner it crosses
 	bool IsOpenRoute(Vector3 from, Vector3 to) {
-		Vector3 v = to - from;
-		v.y = 0;
-		int steps = Mathf.Max(1, Mathf.CeilToInt(v.magnitude * 2));
-		for (int it = 0; it <= steps; it++) {
-			if (! m_StageInfo.IsOpenPlace(from + v * ((float)it / steps))) return false;
+		int x = m_StageInfo.GetGridIndexX(from.x), z = m_StageInfo.GetGridIndexY(from.z);
+		int endX = m_StageInfo.GetGridIndexX(to.x), endZ = m_StageInfo.GetGridIndexY(to.z);
+		int stepX = (endX < x) ? -1 : 1, stepZ = (endZ < z) ? -1 : 1;
+		// @ progress along the segment (0..1) where it crosses the next column and row border
+		float crossX = (x + (stepX + 1) / 2 - from.x) / (to.x - from.x), crossZ = (z + (stepZ + 1) / 2 - from.z) / (to.z - from.z);
+		while (IsOpenCell(x, z)) {
+			if (x == endX && z == endZ) return true;
+			float delta = ((x == endX) ? 2 : crossX) - ((z == endZ) ? 2 : crossZ);
+			if (Mathf.Abs(delta) < 0.0001f && ! (IsOpenCell(x + stepX, z) && IsOpenCell(x, z + stepZ))) return false;
+			if (delta < 0.0001f) { x += stepX; crossX += stepX / (to.x - from.x); }
+			if (delta > -0.0001f) { z += stepZ; crossZ += stepZ / (to.z - from.z); }
 		}
-		return true;
+		return false;
+	}
+
+	bool IsOpenCell(int x, int z) {
+		return m_StageInfo.IsOpenPlace(new Vector3(x + 0.5f, 0, z + 0.5f));
 	}
 
 	bool IsEqualGrid(Vector3 a, Vector3 b) {

@@ -361,7 +361,7 @@ public class Character01
         if (enemy != null)
         {
             Vector3 v = enemy.GetPosition() - GetPosition();
-            if (dist - enemy.GetSizeRadius() <= DB.GetDBNumber(m_NormalSkill, "atkrange"))
+            if (dist - enemy.GetSizeRadius() <= DB.GetDBNumber(m_NormalSkill, "atkrange") && Manager.IsOpenRoute(GetPosition(), enemy.GetPosition()))
             {
                 FaceTo(v);
                 if (Time.time >= m_TimeNextAttack)
