@@ -399,7 +399,6 @@ public class EngineToolsTests
 		Game.NewScene();
 		AREffect.ClearInstances();
 		ARUtil.GetManager();
-		AREffect.SetTextureForNumber(new Texture2D(320, 96));
 		AREffect.AddImageEffect("hp", AREffect.TYPE.SMALLHEALNUMBER, "12", 1f, 100, 200, Color.green);
 		AREffect.FlushImages();
 		ARUtil.FlushImages();
@@ -410,6 +409,7 @@ public class EngineToolsTests
 		XY(GL.LastBatchTexCoords[0], 0.1, 0.99999);
 		XY(GL.LastBatchTexCoords[7], 0.2, 0.66666);
 		Assert.Equal(new Color(0, 1, 0, 1), GL.LastBatchColors[0]);
+		Assert.Same(ARResource.Load("GUI/UINumber002", typeof(Texture)), GL.LastBatchTexture); // the project's own sheet
 
 		Game.Frames(1, 0.5f);
 		AREffect.FlushImages();
@@ -429,7 +429,6 @@ public class EngineToolsTests
 		Game.NewScene();
 		AREffect.ClearInstances();
 		ARUtil.GetManager();
-		AREffect.SetTextureForNumber(new Texture2D(320, 96));
 		AREffect.AddImageEffect("miss", AREffect.TYPE.SMALLHEALNUMBER, "1 a", 1f, 100, 200, Color.green);
 		AREffect.FlushImages();
 		ARUtil.FlushImages();

@@ -254,6 +254,8 @@ public class GameDataTests
 		ARPGTextMesh.AddTextPanelEffect("avoid", 0f, 2f, new Vector3(0, 2, 0), hero);
 		ARPGTextMesh.AddTextPanelEffect("no_such_text", 0f, 2f, Vector3.zero);
 		Assert.Equal(2, StatusTexts());
+		var status = (Dictionary<string, ARGUITexture>)typeof(ARPGTextMesh).GetField("m_TextureForStatus", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ARPGTextMesh.Get());
+		Assert.Equal(6, status.Values.Count(t => t.image != null && t.image.width == 128 && t.image.height == 32));
 		Game.Frames(3, 0.25f); // t = 0.75
 		Assert.Equal(1, StatusTexts());
 		Near(new Vector3(2, 1, 0), icon.position);
