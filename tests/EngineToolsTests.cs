@@ -17,7 +17,7 @@ public class EngineToolsTests
 	{
 		public int level; public float speed; public string title; public bool boss; public Kind kind;
 		public List<int> skills = new List<int>(); public List<Kind> resist = new List<Kind>();
-		public Slot[] slots; public Slot main; public Vector3 spot; public Texture icon;
+		public Slot[] slots; public Slot main; public Vector3 spot; public Texture icon; public int[] ids; public float[] rates;
 	}
 
 	// ---- 1. game database ----
@@ -105,6 +105,7 @@ public class EngineToolsTests
 			skills = { 40001, 40011 }, resist = { Kind.ice },
 			slots = new[] { new Slot { id = 1, rate = 0.5f, kind = Kind.ice } },
 			main = new Slot { id = 7, rate = 1.25f }, spot = new Vector3(1, 2, 3), icon = new Texture2D(1, 1),
+			ids = new[] { 3, 4 }, rates = new[] { 0.5f },
 		};
 		var dict = ARSerialize.Serialize(src);
 		Assert.Equal("fire", dict["kind"]);
@@ -127,6 +128,8 @@ public class EngineToolsTests
 		Near(1.25, r.main.rate);
 		Assert.Equal(new Vector3(1, 2, 3), r.spot);
 		Assert.Null(r.icon);
+		Assert.Equal(new[] { 3, 4 }, r.ids);
+		Assert.Equal(new[] { 0.5f }, r.rates);
 	}
 
 	// ---- 4. GUI image layouts ----
@@ -139,7 +142,7 @@ public class EngineToolsTests
 		ARGUIUtil.LoadGUIImages(sheet, "FontImages/GUIText01");
 		Assert.Equal(36, sheet.Count);
 		Assert.Equal(256, sheet["a"].image.width);
-		Assert.Equal(16f, sheet["a"].width);
+		Assert.Equal((16f, 16f), (sheet["a"].width, sheet["a"].height)); // size columns 0: the cut's pixels
 		RectNear(sheet["a"].region, 0, 0.75, 0.0625, 0.25);
 		RectNear(sheet["9"].region, 0.1875, 0.25, 0.0625, 0.25);
 
@@ -162,6 +165,9 @@ public class EngineToolsTests
 		float rot, op;
 		RectNear(psd["mh2statustext/attack_speed_up"].SampleMotionInfo(0.3f, out rot, out op), 0, 12, 75, 7); // y 12.5 floored, h 6.25 ceiled
 		Assert.Equal(1f, op);
+		var big = new Dictionary<string, ARGUITexture>();
+		ARGUIUtil.LoadGUIPSD(big, "GUI/_ui/", "mh2statustext", 3840, 10240); // 128 x 32 at rates 7.5, 20
+		Assert.Equal((960f, 640f), (big["mh2statustext/avoid"].width, big["mh2statustext/avoid"].height));
 
 		var img = psd["mh2statustext/stpower_up"];
 		img.motionCurve = 2;
@@ -254,6 +260,18 @@ public class EngineToolsTests
 		Near(1, GL.LastBatchColors[4].a);
 		ARUtil.FlushImages();
 		Assert.Empty(GL.LastBatchVertices); // drawn once
+
+		ARUtil.Font1.AddText(new Rect(100, 200, 300, 100), "ab c\nd", Color.red, 1, false);
+		ARUtil.FlushFonts();
+		v = GL.LastBatchVertices; // a, b, c, d from FontImages/GUIText01 (margin 66)
+		Assert.Equal(16, v.Length);
+		XY(v[0], 166 / 960.0, 1 - 200 / 640.0);
+		XY(v[4], 182 / 960.0, 1 - 200 / 640.0);
+		XY(v[8], 203 / 960.0, 1 - 200 / 640.0);
+		XY(v[12], 166 / 960.0, 1 - 216 / 640.0);
+		XY(GL.LastBatchTexCoords[0], 0, 1);
+		Assert.Equal(Color.red, GL.LastBatchColors[0]);
+		Assert.Equal(256, GL.LastBatchTexture.width);
 	}
 
 	[Fact]
@@ -666,6 +684,14 @@ public class EngineToolsTests
 		Assert.Equal(0.2f, anim["attack01"].time);
 		Near(30, boss.transform.eulerAngles.y);
 		Assert.Equal(0f, helper.Resume(anim));
+
+		anim.clips.Add(new AnimationClip { name = "skill01", length = 1 });
+		helper.AddClipName("skill01");
+		anim.Play("skill01");
+		helper.Pause(anim, 0.4f);
+		anim.Play("idle");
+		Assert.Equal(0.4f, helper.Resume(anim));
+		Assert.True(anim.IsPlaying("skill01"));
 	}
 
 	// ---- 13. speed trails ----
@@ -676,7 +702,7 @@ public class EngineToolsTests
 		Game.NewScene();
 		var runner = new GameObject("runner");
 		runner.AddComponent<SpeedEffect>();
-		for (int i = 1; i <= 3; i++) { runner.transform.position = new Vector3(i, 0, 0); Game.Frames(1, 0.05f); } // 20 units/s
+		for (int i = 1; i <= 3; i++) { runner.transform.position = new Vector3(i * 2, 0, 0); Game.Frames(1, 0.05f); } // 40 units/s
 		var trails = Trails();
 		Assert.Single(trails);
 		var offset = trails[0].transform.position - runner.transform.position;
@@ -694,6 +720,12 @@ public class EngineToolsTests
 		Vec(new Vector3(4, 0, 0) + offset, trails[0].transform.position); // no longer following
 		Game.Frames(1, 0.3f); // 1.85 s > 0.65 + 1
 		Assert.Empty(Trails());
+
+		var still = new GameObject("still");
+		still.transform.position = new Vector3(50, 0, 0);
+		still.AddComponent<SpeedEffect>();
+		Game.Frames(3, 0.05f);
+		Assert.Empty(Trails()); // standing still away from the origin
 	}
 
 	// ---- shared bits ----

@@ -181,6 +181,8 @@ public class GameDataTests
 		manager.SwapWeapon(hero.transform, db, 0);
 		Assert.Equal(0, dummy.childCount);
 		manager.SwapWeapon(hero.transform, db, 70001);
+		manager.SwapWeapon(hero.transform, db, 79999); // not in the DB: the sword stays
+		Assert.Equal(1, dummy.childCount);
 		Assert.False(manager.SwapWeapon(hero.transform, null)); // the held one is taken off
 		Game.Frames(1);
 		Assert.Equal(0, dummy.childCount);

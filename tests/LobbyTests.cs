@@ -155,6 +155,6 @@ public class LobbyTests
 		var rates = new[] { ch.HitRate, ch.CriticalPower, ch.EvadeRate, ch.AttackSpeed };
 		var texts = new[] { "hitrate_text", "critical_text", "evaderate_text", "speed_text" };
 		for (int it = 0; it < rates.Length; it++)
-			Assert.InRange(int.Parse(Text(texts[it]).TrimEnd('%')), rates[it] * 100 - 1, rates[it] * 100 + 0.01f);
+			Assert.Equal(Math.Round(rates[it] * 100) + "%", Text(texts[it]));
 	}
 }

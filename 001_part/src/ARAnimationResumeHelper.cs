@@ -26,15 +26,15 @@ public class ARAnimationResumeHelper
 	public void Pause( Animation anim, float remainTime ) {
 		if( !anim.isPlaying ) return;
 
-		for( int i=0; i < name_list.Length; i++ ) {
-			if( anim[ name_list[i] ] == null ) continue;
+		for( int i=0; i < clipNameList.Count; i++ ) {
+			if( anim[ clipNameList[i] ] == null ) continue;
 
-			if( !anim.IsPlaying( name_list[i] ) ) continue;
+			if( !anim.IsPlaying( clipNameList[i] ) ) continue;
 
 			enabled			= true;
-			name 			= name_list[i];
-			speed			= anim[ name_list[i] ].speed;
-			time 			= anim[ name_list[i] ].time;
+			name 			= clipNameList[i];
+			speed			= anim[ clipNameList[i] ].speed;
+			time 			= anim[ clipNameList[i] ].time;
 			durationRemain	= remainTime;
 			rotation	 	= anim.transform.eulerAngles.y;
 			break;

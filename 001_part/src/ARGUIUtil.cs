@@ -152,8 +152,8 @@ public class ARGUIUtil : MonoBehaviour {
                 1.0f - Convert.ToSingle(clmn[5]) / (float)_image.image.height
             );
 
-            if (Convert.ToSingle(clmn[2]) <= 0.0f) _image.width = _image.region.width;
-            if (Convert.ToSingle(clmn[3]) <= 0.0f) _image.height = _image.region.height;
+            if (Convert.ToSingle(clmn[2]) <= 0.0f) _image.width = Convert.ToSingle(clmn[6]) - Convert.ToSingle(clmn[4]);
+            if (Convert.ToSingle(clmn[3]) <= 0.0f) _image.height = Convert.ToSingle(clmn[7]) - Convert.ToSingle(clmn[5]);
         }
     }
 
@@ -193,8 +193,8 @@ public class ARGUIUtil : MonoBehaviour {
             _image.pos = new Vector2(
                             (int)((System.Int64)_obj["x"] * _rateW),
                             (int)((System.Int64)_obj["y"] * _rateH));
-            _image.width = (int)((System.Int64)_obj["w"] * _rateW + 0.99999f);
-            _image.height = (int)((System.Int64)_obj["h"] * _rateH + 0.99999f);
+            _image.width = Mathf.CeilToInt((System.Int64)_obj["w"] * _rateW);
+            _image.height = Mathf.CeilToInt((System.Int64)_obj["h"] * _rateH);
             _image.opacity = (int)(System.Int64)_obj["opacity"] * 0.01f;
             _image.region = new Rect(0.0f, 0.0f, 1.0f, 1.0f);
             _image.progress = 1.0f;

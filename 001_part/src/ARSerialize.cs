@@ -130,7 +130,7 @@ public class ARSerialize
             }
             else if (eletype.IsPrimitive == true || eletype == typeof(string))
             {
-                a.SetValue(item, i);
+                a.SetValue(Convert.ChangeType(item, eletype), i);
             }
             else if (eletype.IsClass == true || (eletype.IsPrimitive == false
                      && eletype.IsValueType == true))

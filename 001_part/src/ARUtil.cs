@@ -550,6 +550,16 @@ public class ARUtil : MonoBehaviour {
 			public	float	scale;
 			public	bool	center;		//	中央描画・左詰め描画
 		}
+		public void AddText( Rect _rc , string _text , Color _color , float _scale , bool _center )
+		{
+			TextPhrase	ph = new TextPhrase();
+			ph.rc		= _rc;
+			ph.text		= _text;
+			ph.color	= _color;
+			ph.scale	= _scale;
+			ph.center	= _center;
+			TextPhraseArray_Next.Add( ph );
+		}
 		private	List<float>	m_LineWidth		= new List<float>(5);
 		private void Rebuild( List<TextPhrase> _Next )
 		{

@@ -104,7 +104,7 @@ public class ARPGObjectManager : MonoBehaviour
         Transform weapon = null;
         if (weaponmodelid > 0)
         {
-            string weaponmodel = ((string)DB.GetDBString(weaponmodelid, "model_id")).ToLower();
+            string weaponmodel = ((string)DB.GetDBString(weaponmodelid, "model_id"))?.ToLower();
             ARPGMotionEvent am = model.gameObject.GetComponent<ARPGMotionEvent>();
             if (null != weaponmodel && weaponmodel.Length > 0 && null != am && am.m_ListAttachmentObject.Count > 0)
             {

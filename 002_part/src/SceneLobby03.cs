@@ -1328,15 +1328,15 @@ public class SceneLobby03 : MonoBehaviour {
 		var attack_text = this.FindWidget<Text>(status_widget, "attack_text") as Text;
 		attack_text.text = ((int)( char_attack + char_aug_attack )).ToString();
 		var hitrate_text = this.FindWidget<Text>(status_widget, "hitrate_text") as Text;
-		hitrate_text.text = ((int)(char_origin_hitrate * 100 + char_aug_hitrate * 100)).ToString() + "%";
+		hitrate_text.text = (Mathf.RoundToInt(char_origin_hitrate * 100 + char_aug_hitrate * 100)).ToString() + "%";
 		var critical_text = this.FindWidget<Text>(status_widget, "critical_text") as Text;
-		critical_text.text = ((int)(char_origin_critical * 100 + char_aug_critical * 100)).ToString() + "%";
+		critical_text.text = (Mathf.RoundToInt(char_origin_critical * 100 + char_aug_critical * 100)).ToString() + "%";
 		var speed_text = this.FindWidget<Text>(status_widget, "speed_text") as Text;
-		speed_text.text = ((int)(char_origin_attackspeed * 100 + char_aug_attackspeed * 100)).ToString() + "%";
+		speed_text.text = (Mathf.RoundToInt(char_origin_attackspeed * 100 + char_aug_attackspeed * 100)).ToString() + "%";
 		var defense_text = this.FindWidget<Text>(status_widget, "defense_text") as Text;
 		defense_text.text = ((int)( char_defense + char_aug_defense)).ToString();
 		var evaderate_text = this.FindWidget<Text>(status_widget, "evaderate_text") as Text;
-		evaderate_text.text = ((int)(char_origin_evaderate * 100 + char_aug_evaderate * 100)).ToString() + "%";
+		evaderate_text.text = (Mathf.RoundToInt(char_origin_evaderate * 100 + char_aug_evaderate * 100)).ToString() + "%";
 		var hitpoint_text = this.FindWidget<Text>(status_widget, "hitpoint_text") as Text;
 		hitpoint_text.text = ((int)(char_hitpoint + char_aug_hitpoint)).ToString();
 

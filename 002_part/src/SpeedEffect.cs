@@ -35,7 +35,7 @@ public class SpeedEffect : MonoBehaviour
 		//ローカル変数の初期化 
 		m_ThisTransform = gameObject.transform; 
 		
-		m_PrevPos = new Vector3(0,0,0);
+		m_PrevPos = m_ThisTransform.position;
 		
 		m_SpeedTrailOriginal = Resources.Load("effect/speedtrail") as GameObject;
 
