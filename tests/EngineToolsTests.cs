@@ -307,7 +307,7 @@ public class EngineToolsTests
 	}
 
 	[Fact]
-	public void ResourceLoadingFallsBackWithoutCarrierOrBundles()
+	public void ResourcesComeFromCarrierThenPatchBundlesThenResources()
 	{
 		Game.NewScene();
 		var carrier = Add<ARImageCarrier>("carrier");
@@ -326,6 +326,40 @@ public class EngineToolsTests
 		UnityEngine.Object.DestroyImmediate(carrier.gameObject);
 		Assert.Null(ARResource.Load("GUI/icon", typeof(Texture2D)));
 		Assert.Equal(256, ((Texture)ARResource.Load("FontImages/GUIText01_img", typeof(Texture))).width);
+
+		// a phone: the patch bundle, a zip laid out as Resources/ served on 127.0.0.1, comes before Resources
+		var zip = new MemoryStream();
+		using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+		{
+			using (var w = new StreamWriter(archive.CreateEntry("textasset/notice.txt").Open())) w.Write("patched");
+			using (var w = archive.CreateEntry("FontImages/GUIText01_img.png").Open())
+				w.Write(Encoding.Latin1.GetBytes("\x89PNG\r\n\x1a\n\0\0\0\rIHDR\0\0\0\x10\0\0\0\x10"));
+		}
+		var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+		probe.Start();
+		var url = "http://127.0.0.1:" + ((System.Net.IPEndPoint)probe.LocalEndpoint).Port + "/";
+		probe.Stop();
+		var server = new System.Net.HttpListener();
+		server.Prefixes.Add(url);
+		server.Start();
+		server.GetContextAsync().ContinueWith(t => t.Result.Response.Close(zip.ToArray(), false));
+		Environment.SetEnvironmentVariable("UNITY_PLATFORM", "Android");
+		try
+		{
+			ARResource.AddAB(url + "patch01", 2);
+			Assert.Equal(0f, ARResource.GetDownloadProgress());
+			Assert.True(Game.Wait(() => ARResource.GetDownloadProgress() == 1f));
+			Assert.True(ARResource.IsCachedAB(url + "patch01", 2));
+			Assert.False(ARResource.IsCachedAB(url + "patch01", 3));
+			Assert.Equal("patched", ((TextAsset)ARResource.Load("TextAsset/Notice", typeof(TextAsset))).text);
+			Assert.Equal(16, ((Texture)ARResource.Load("FontImages/GUIText01_img", typeof(Texture))).width);
+			Assert.IsType<AudioClip>(ARResource.Load("SoundClip/touch", typeof(AudioClip)));
+		}
+		finally
+		{
+			Environment.SetEnvironmentVariable("UNITY_PLATFORM", null);
+			server.Close();
+		}
 	}
 
 	// ---- 7. sounds ----

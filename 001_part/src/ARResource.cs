@@ -43,10 +43,10 @@ public class ARResource : MonoBehaviour
     private static string GetFullURL(string url)
     {
         if (Application.platform == RuntimePlatform.IPhonePlayer)
-            return url + "_ios.unity3d";
+            return url + "_iOS.unity3d";
 
         if (Application.platform == RuntimePlatform.Android)
-            return url + "_android.unity3d";
+            return url + "_Android.unity3d";
 
         return url;
     }

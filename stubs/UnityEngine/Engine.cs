@@ -1,5 +1,6 @@
-// Stand-in for Unity's application, device and logging classes (UnityEngine): a desktop player that draws nothing;
-// the host presses keys through Input, PlayerPrefs live in memory.
+// Stand-in for Unity's application, device and logging classes (UnityEngine): a desktop player that draws nothing,
+// or the platform named by the setting UNITY_PLATFORM (such as `Android`); the host presses keys through Input,
+// PlayerPrefs live in memory.
 using System;
 using System.Collections.Generic;
 
@@ -16,7 +17,14 @@ namespace UnityEngine
     {
         public static bool isEditor { get { return false; } }
         public static bool isPlaying { get { return true; } }
-        public static RuntimePlatform platform { get { return RuntimePlatform.LinuxPlayer; } }
+        public static RuntimePlatform platform
+        {
+            get
+            {
+                var name = Environment.GetEnvironmentVariable("UNITY_PLATFORM");
+                return string.IsNullOrEmpty(name) ? RuntimePlatform.LinuxPlayer : (RuntimePlatform)Enum.Parse(typeof(RuntimePlatform), name);
+            }
+        }
         public static NetworkReachability internetReachability { get { return NetworkReachability.ReachableViaLocalAreaNetwork; } }
         public static SystemLanguage systemLanguage { get { return SystemLanguage.English; } }
         public static void Quit() { PlayerLoop.QuitRequested = true; }

@@ -1,12 +1,15 @@
-// Stand-in for Unity's Resources (UnityEngine): assets are files in the `Resources` folder beside the program,
-// found by path without extension, case-insensitively. Text files give a TextAsset, .png/.jpg a Texture2D sized from
-// its header, .wav/.ogg an AudioClip, .prefab a GameObject template built from a plain JSON description:
+// Stand-in for Unity's Resources, AssetBundle and Caching (UnityEngine): assets are files in the `Resources` folder
+// beside the program (or entries of a bundle's zip laid out the same way), found by path without extension,
+// case-insensitively. Text files give a TextAsset, .png/.jpg a Texture2D sized from its header, .wav/.ogg an
+// AudioClip, .prefab a GameObject template built from a plain JSON description:
 // {"name", "active", "position":[x,y,z], "rotation":[euler x,y,z], "scale":[x,y,z],
 //  "components":[{"type":"TypeName", "<field or property>": value, ...}], "children":[...]}.
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Text;
@@ -22,13 +25,29 @@ namespace UnityEngine
 
     public class AssetBundle : Object
     {
-        public Object LoadAsset(string name, Type type) { return null; }
-        public void Unload(bool unloadAllLoadedObjects) { }
+        internal byte[] m_Bytes;
+
+        public Object LoadAsset(string name, Type type)
+        {
+            using (var zip = new ZipArchive(new MemoryStream(m_Bytes)))
+                foreach (var e in zip.Entries)
+                {
+                    var assetType = Resources.AssetType(e.FullName);
+                    if (assetType == null || (type != null && !type.IsAssignableFrom(assetType)) ||
+                        !string.Equals(Path.ChangeExtension(e.FullName, null), name, StringComparison.OrdinalIgnoreCase)) continue;
+                    var data = new MemoryStream();
+                    using (var s = e.Open()) s.CopyTo(data);
+                    return Resources.LoadFile(Path.GetFileNameWithoutExtension(e.Name), data.ToArray(), assetType);
+                }
+            return null;
+        }
+        public void Unload(bool unloadAllLoadedObjects) { m_Bytes = null; DestroyImmediate(this); }
     }
 
     public static class Caching
     {
-        public static bool IsVersionCached(string url, int version) { return false; }
+        internal static readonly ConcurrentDictionary<string, bool> s_Cached = new ConcurrentDictionary<string, bool>();
+        public static bool IsVersionCached(string url, int version) { return s_Cached.ContainsKey(url + "#" + version); }
     }
 
     public static class Resources
@@ -47,7 +66,8 @@ namespace UnityEngine
                 var assetType = AssetType(file);
                 if (assetType == null || (type != null && !type.IsAssignableFrom(assetType))) continue;
                 Object asset;
-                if (!s_Loaded.TryGetValue(file, out asset) || asset == null) s_Loaded[file] = asset = LoadFile(file, assetType);
+                if (!s_Loaded.TryGetValue(file, out asset) || asset == null)
+                    s_Loaded[file] = asset = LoadFile(Path.GetFileNameWithoutExtension(file), File.ReadAllBytes(file), assetType);
                 return asset;
             }
             return null;
@@ -82,7 +102,7 @@ namespace UnityEngine
             return s_Files;
         }
 
-        static Type AssetType(string file)
+        internal static Type AssetType(string file)
         {
             switch (Path.GetExtension(file).ToLowerInvariant())
             {
@@ -94,10 +114,8 @@ namespace UnityEngine
             return null;
         }
 
-        static Object LoadFile(string file, Type type)
+        internal static Object LoadFile(string name, byte[] data, Type type)
         {
-            var name = Path.GetFileNameWithoutExtension(file);
-            var data = File.ReadAllBytes(file);
             if (type == typeof(TextAsset)) return new TextAsset { name = name, bytes = data };
             if (type == typeof(Texture2D))
             {

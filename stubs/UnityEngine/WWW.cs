@@ -1,5 +1,6 @@
 // Stand-in for Unity's WWW and WWWForm (UnityEngine): real HTTP GET, or POST of the form's fields, through
-// HttpClient in the background; the game polls isDone or yields the WWW in a coroutine.
+// HttpClient in the background; the game polls isDone or yields the WWW in a coroutine. LoadFromCacheOrDownload
+// records (url, version) in Caching once downloaded; assetBundle reads the bytes as a zip laid out as in Resources/.
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -24,7 +25,8 @@ namespace UnityEngine
 
         public string url { get; private set; }
         public WWW(string url) : this(url, (WWWForm)null) { }
-        public WWW(string url, WWWForm form)
+        public WWW(string url, WWWForm form) : this(url, form, -1) { }
+        WWW(string url, WWWForm form, int cacheVersion)
         {
             this.url = url;
             Task.Run(async () =>
@@ -36,10 +38,11 @@ namespace UnityEngine
                     if (!response.IsSuccessStatusCode) m_Error = (int)response.StatusCode + " " + response.ReasonPhrase;
                 }
                 catch (Exception e) { m_Error = e.Message; }
+                if (m_Error == null && cacheVersion >= 0) Caching.s_Cached.TryAdd(url + "#" + cacheVersion, true);
                 m_Done = true;
             });
         }
-        public static WWW LoadFromCacheOrDownload(string url, int version) { return new WWW(url); }
+        public static WWW LoadFromCacheOrDownload(string url, int version) { return new WWW(url, null, version); }
 
         public bool isDone { get { return m_Done; } }
         public float progress { get { return m_Done ? 1f : 0f; } }
@@ -55,7 +58,7 @@ namespace UnityEngine
                 return tex;
             }
         }
-        public AssetBundle assetBundle { get { return m_Done && m_Error == null ? new AssetBundle { name = url } : null; } }
+        public AssetBundle assetBundle { get { return m_Done && m_Error == null ? new AssetBundle { name = url, m_Bytes = m_Bytes } : null; } }
         public void Dispose() { }
     }
 }
