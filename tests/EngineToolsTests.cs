@@ -36,7 +36,7 @@ public class EngineToolsTests
 		Assert.Equal(new[] { "40011", "40031" }, db.GetDBMultiString(30001, "special_skill"));
 		Assert.Equal(Character01.CHARTYPE.weapon, db.GetDBEnum<Character01.CHARTYPE>(70001, "char_type"));
 		Assert.True(db.IsExist(111010));
-		Assert.False(db.IsExist(111030));
+		Assert.False(db.IsExist(111080));
 	}
 
 	[Fact]

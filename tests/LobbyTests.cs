@@ -59,13 +59,19 @@ public class LobbyTests
 
 	static string Text(string name)
 	{
-		return UnityEngine.Object.FindObjectOfType<Canvas>().GetComponentsInChildren<Text>(true).First(t => t.name == name).text;
+		return UnityEngine.Object.FindObjectOfType<Canvas>().GetComponentsInChildren<Text>().First(t => t.name == name).text;
 	}
 
 	[Fact]
-	public void LobbyLogsInAndStartsTheFirstStage()
+	public void LobbyLogsInStartsTheFirstStageAndContinuesToTheNext()
 	{
-		var lobby = StartLobby("lobby-start");
+		GameObject map = null;
+		var lobby = StartLobby("lobby-start", SystemLanguage.English, () =>
+		{
+			Window("splash2", "btn_selectstage", "btn_labyrinth", "btn_list", "Notice");
+			map = Window("map_UI", new[] { "point_b:RawImage", "point_c:RawImage", "progress_pointer", "chapter_info:Text" }.Concat(
+				Enumerable.Range(0, 40).Select(it => "ScrollView/1/point_" + (it / 10 + 1) + "-" + (it % 10 + 1) + ":RawImage")).ToArray());
+		});
 		Assert.Equal(111010, ARPGNetwork.StageMaxClassID);
 		Assert.Contains("\"111010\"", PlayerPrefs.GetString("PACKET_GAMERULE"));
 
@@ -77,6 +83,25 @@ public class LobbyTests
 		Assert.Equal("Chapter 1-1. Edge of the forest\n\nDrive back the slimes", Text("chapter_info"));
 		Game.Frames(3);
 		Assert.True(lobby.m_CameraObject.GetComponent<Camera>().enabled);
+
+		// after the win the map is at 1-2, the worlds past it locked; "continue" starts 1-2
+		Assert.True(Game.Wait(() => !lobby.m_Process01.gameObject.activeSelf && !ARPGNetwork.IsNetworkBusy));
+		lobby.ChangeUIScene("map_UI");
+		Game.Frames(1);
+		Assert.Equal("Chapter 1-2. Forest path\n\nHold the path", Text("chapter_info"));
+		Assert.Equal(new[] { true, true, false, false, false }, new[] { "1-1", "1-2", "1-3", "3-1", "4-1" }.Select(
+			point => map.GetComponentsInChildren<Transform>(true).First(t => t.name == "point_" + point).gameObject.activeSelf));
+
+		// a party member the account lacks: the lobby shows the server's refusal
+		ARPGNetwork.SwapPartyHero(30003);
+		Assert.False(Game.Send(() => ARPGNetwork.SendPacket_NewStage(111020)));
+		Game.Frames(1);
+		Assert.Equal("character 30003 is not in this account", Text("errormessage_text"));
+
+		lobby.ResetUIScene("splash2");
+		Click(lobby, "btn_continue");
+		Assert.True(Game.Wait(() => lobby.m_Process01.gameObject.activeSelf));
+		Assert.Equal((111020, 111020), (ARPGNetwork.StageNowClassID, PlayerPrefs.GetInt("StageClassID")));
 	}
 
 	[Fact]

@@ -13,7 +13,7 @@ public class NetworkTests
 		Game.LogIn("network-stage");
 		Assert.Equal("1024", ARPGNetwork.ReadVersion());
 		Assert.Equal(111010, ARPGNetwork.StageMaxClassID);
-		Assert.Equal(111010, ARPGNetwork.GetStageClassID(0, 0, 0));
+		Assert.Equal((111010, 113010, 114010), (ARPGNetwork.GetStageClassID(0, 0, 0), ARPGNetwork.GetStageClassID(2, 0, 0), ARPGNetwork.GetStageClassID(3, 0, 0)));
 		Assert.Equal(new List<int> { 30001, 30002 }, ARPGNetwork.GetHeroCharacterList());
 
 		// the rule and the notice as the lobby downloads them
@@ -26,17 +26,26 @@ public class NetworkTests
 
 		ARPGNetwork.SetPartyHero(new[] { 30001, 30002 });
 		ARPGNetwork.SetPartySummon(new[] { 60001 });
+		Assert.True(Game.Send(() => ARPGNetwork.SendPacket_ChangeEquip(30001, new List<int> { 70003 })));
 		Assert.True(Game.Send(() => ARPGNetwork.SendPacket_NewStage(111010)));
 		Assert.Equal(111010, ARPGNetwork.StageNowClassID);
-		ARPGNetwork.GetCharacter(30001).hitpoint = 123;
+
+		// a party member the account lacks is refused, and the stage keeps its party
+		ARPGNetwork.SwapPartyHero(30003);
+		Assert.False(Game.Send(() => ARPGNetwork.SendPacket_NewStage(111010)));
+		Assert.Equal("character 30003 is not in this account", ARPGNetwork.LatestPacketMessage);
+		ARPGNetwork.SetPartyHero(new[] { 30001, 30002 });
+
+		// full hit points: 290 at level 3, 30 of the armor, 10 of passive 40021
+		ARPGNetwork.GetCharacter(30001).hitpoint = 330;
 		Assert.True(Game.Send(() => ARPGNetwork.SendPacket_DefeatStage(true)));
 
 		// stage 111010 pays 100 silver and 120 experience: 30002 reaches level 2 (100) and is healed to its new maximum
-		Assert.Equal(111020, ARPGNetwork.StageMaxClassID);
+		Assert.Equal((111020, 111020), (ARPGNetwork.StageMaxClassID, ARPGNetwork.StageNowClassID));
 		Assert.Equal(1100, ARPGNetwork.MoneySilver);
 		Assert.True(ARPGNetwork.IsQuestCompleted(111010) && ARPGNetwork.IsQuestJustCompleted(111010));
 		Assert.Equal(0, ARPGNetwork.GetQuestDifficultyMax(111010));
-		Assert.Equal(123, ARPGNetwork.GetCharacter(30001).hitpoint);
+		Assert.Equal(330, ARPGNetwork.GetCharacter(30001).hitpoint);
 		Assert.Equal(420, ARPGNetwork.GetCharacter(30001).experience);
 		Assert.Equal(2, ARPGNetwork.GetCharacter(30002).level);
 		Assert.Equal(190, ARPGNetwork.GetCharacter(30002).hitpoint);

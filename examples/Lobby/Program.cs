@@ -94,8 +94,9 @@ public static class Program
         ok = ok && Run(() => processObject.activeSelf, 3000);
         float battleStart = Time.time;
         ok = ok && Run(() => !processObject.activeSelf && !ARPGNetwork.IsNetworkBusy, 30000);
-        Console.WriteLine("== battle of stage " + ARPGNetwork.StageNowClassID + " ended after " + (Time.time - battleStart).ToString("F1") + " s of game time: "
-            + (ARPGNetwork.IsQuestJustCompleted(ARPGNetwork.StageNowClassID) ? "won" : "lost") + (ok ? string.Empty : " (timed out)"));
+        int stage = PlayerPrefs.GetInt("StageClassID"); // the stage played: after its result stage_now is the progress
+        Console.WriteLine("== battle of stage " + stage + " ended after " + (Time.time - battleStart).ToString("F1") + " s of game time: "
+            + (ARPGNetwork.IsQuestJustCompleted(stage) ? "won" : "lost") + (ok ? string.Empty : " (timed out)"));
         PrintState("after the stage");
 
         PlayerLoop.Reset();

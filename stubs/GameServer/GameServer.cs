@@ -231,6 +231,7 @@ public class GameServer
 		int stage = IntField(f, "stage");
 		List<int> party = IntList(JsonField(f, "party"));
 		if (stage > a.stage_max) throw new Refusal("stage " + stage + " is not open yet (stage_max " + a.stage_max + ")");
+		foreach (int id in party) FindCharacter(a, id);
 		a.stage_now = stage;
 		a.party = party;
 		JsonObject r = Ok();
@@ -262,6 +263,7 @@ public class GameServer
 			int at = flat.IndexOf(stage);
 			if (stage == a.stage_max && at >= 0 && at + 1 < flat.Count) a.stage_max = flat[at + 1];
 		}
+		a.stage_now = a.stage_max; // the player's progress, as login gives it: the lobby's map and "continue" read it
 		JsonObject r = Ok();
 		r["silver"] = a.silver;
 		r["gold"] = a.gold;
@@ -411,9 +413,12 @@ public class GameServer
 		return ExpUnit * level * (level - 1);
 	}
 
+	// with the worn items' and passive skills' hit points, as ARPGNetwork.GetCharacterEquipHitpoint adds them
 	int HitpointMax(Character c)
 	{
-		return (int)(db.Number(c.classid, "base_hp") + db.Number(c.classid, "level_hp") * c.level);
+		double bonus = c.equip.Where(item => item > 0).Sum(item => db.Number(item, "base_hp"))
+			+ db.Ints(c.classid, "passive_skill").Sum(skill => c.passive.GetValueOrDefault(skill) * db.Number(skill, "effect_hpbonus"));
+		return (int)(db.Number(c.classid, "base_hp") + db.Number(c.classid, "level_hp") * c.level + bonus);
 	}
 
 	void GainExperience(Character c, int exp)
