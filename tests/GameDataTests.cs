@@ -371,8 +371,9 @@ public class GameDataTests
 	{
 		Game.NewScene();
 		var rules = (Dictionary<string, object>)MiniJSON.Json.Deserialize(Resources.Load<TextAsset>("TextAsset/_gamerule").text);
-		var db = ARDBAccess2.CreateDB(); // every stage the lobby starts before the licence lock has its row and rule
-		Assert.All(new[] { 111010, 111020, 111030, 111040, 111050, 111060 }, stage => Assert.True(db.IsExist(stage) && rules.ContainsKey("" + stage)));
+		var db = ARDBAccess2.CreateDB(); // every stage the lobby starts before the licence lock has its row, rule and chapter titles
+		Assert.All(new[] { 111010, 111020, 111030, 111040, 111050, 111060 }, stage => Assert.True(db.IsExist(stage) && rules.ContainsKey("" + stage)
+			&& db.IsExist(410000 + stage % 1000 / 10) && db.IsExist(411000 + stage % 1000 / 10)));
 		var go = TestGameRuleCarrier.Deserialize((Dictionary<string, object>)rules["111010"]);
 		var rule = go.GetComponent<TestGameRuleCarrier>();
 		Game.Frames(1, 1f); // Start: the rule's clock starts at 1
