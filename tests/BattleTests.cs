@@ -108,6 +108,10 @@ public class BattleTests
 		Assert.Equal(2, manager.GetEnemyCount(hero)); // the fallen count for a second
 		Game.Frames(40);
 		Assert.Equal(1, manager.GetEnemyCount(hero));
+
+		// from a point: allies of its own group only, not the caster, the ally table's one-way group or the enemy
+		var friend = manager.Create(30002, 1, 22, 14, 0);
+		Assert.Equal(new[] { friend }, manager.GetAllyListFromPosition(hero.ID, 0, 5, new Vector3(20, 0, 14)));
 	}
 
 	[Fact]
@@ -188,6 +192,15 @@ public class BattleTests
 		Assert.Equal(0.1f, effect.attackSpeedBonus, 3);
 		Assert.Equal(0f, manager.GetCharacterStatusEffect(distant.ID).attackPowerBonus);
 		Assert.Equal(0f, manager.GetCharacterStatusEffect(enemy.ID).attackPowerBonus);
+		Assert.False(effect.invincible);
+
+		// a guarding aura keeps its invincibility when a later aura grants none
+		DB.AddDB("{\"40042001\":\"Guard\",\"40042009\":\"aura\",\"40042011\":\"belong\",\"40042012\":\"friend\",\"40042013\":\"none\","
+			+ "\"40042014\":\"none\",\"40042020\":5,\"40042024\":5,\"40042025\":99,\"40042043\":1}");
+		ARPGCharacterManager.InvokeSkill(DB, manager.Create(30002, 1, 31, 10, 0), 40042);
+		ARPGCharacterManager.InvokeSkill(DB, manager.Create(30002, 1, 29, 10, 0), 40041);
+		Run(manager, () => false, 3);
+		Assert.True(manager.GetCharacterStatusEffect(distant.ID).invincible);
 	}
 
 	[Fact]

@@ -794,7 +794,7 @@ public class EngineToolsTests
 		return Resources.FindObjectsOfTypeAll(typeof(GameObject)).Cast<GameObject>().Where(g => g.name == "speedtrail(Clone)").ToList();
 	}
 
-	static byte[] Gzip(string text)
+	internal static byte[] Gzip(string text)
 	{
 		using (var ms = new MemoryStream())
 		{

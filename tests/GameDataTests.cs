@@ -426,6 +426,8 @@ public class GameDataTests
 		Assert.Equal((0, 0f, 2f), (wave, prev, next));
 		waves.GetWaveInfo(5, out wave, out prev, out next);
 		Assert.Equal((1, 2f, 40f), (wave, prev, next));
+		waves.GetWaveInfo(50, out wave, out prev, out next); // past the last start: the last wave
+		Assert.Equal((2, 40f, 40f), (wave, prev, next));
 	}
 
 	[Fact]
@@ -448,6 +450,7 @@ public class GameDataTests
 		crate.Add("hp", PType.INTEGER, 40);
 		crate.Add("label", PType.STRING, "crate");
 		crate.Add("size", PType.SIZE, new Vector2(2, 3));
+		Child(go.transform, "marker"); // no carrier: not written
 		Child(go.transform, "trap").AddComponent<TestTriggerCarrier>();
 
 		string json = MiniJSON.Json.Serialize(TestGameRuleCarrier.Serialize(go));
@@ -630,6 +633,7 @@ public class GameDataTests
 		Prop(info.transform, 10, 10, 12, 11);
 		Prop(info.transform, 13, 10, 15, 11);
 		Prop(info.transform, 30, 30, 32, 31).Add("nocollision", PType.BOOLEAN, true);
+		Child(info, "spot").AddComponent<TestPropertyCarrier>().m_Subject = TestPropertyCarrier.SUBJECT.PROP; // no mesh: blocks nothing
 		Game.Frames(1);
 		foreach (int x in new[] { 0, 1, 42, 43 })
 			for (int z = 0; z < 40; z++)
@@ -759,6 +763,7 @@ public class GameDataTests
 		var other = new Material(Shader.Find("Custom01/Image/Decal"));
 		renderer.sharedMaterials = new[] { ab, null, other };
 		var carrier = deco.AddComponent<TestMeshDetailCarrier>();
+		carrier.AddColorBuffer(Tile(deco, out _), new[] { Color.red, Color.green, Color.white }); // no renderer: mesh only
 		carrier.AddColorBuffer(tile, new[] { Color.red, Color.green, Color.white });
 		carrier.AddColorBuffer(tile, new[] { Color.red, Color.green }); // replaces it; 2 colours, 3 vertices
 		Game.Frames(1);

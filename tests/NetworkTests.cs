@@ -1,5 +1,11 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using UnityEngine;
 using Xunit;
 
@@ -11,6 +17,7 @@ public class NetworkTests
 	{
 		Game.NewScene();
 		Game.LogIn("network-stage");
+		Assert.False(PlayerPrefs.HasKey("PASSWORD_STRING")); // the password stays in memory only
 		Assert.Equal("1024", ARPGNetwork.ReadVersion());
 		Assert.Equal(111010, ARPGNetwork.StageMaxClassID);
 		Assert.Equal((111010, 113010, 114010), (ARPGNetwork.GetStageClassID(0, 0, 0), ARPGNetwork.GetStageClassID(2, 0, 0), ARPGNetwork.GetStageClassID(3, 0, 0)));
@@ -87,6 +94,45 @@ public class NetworkTests
 		// selling the last one takes it out of the inventory
 		Assert.True(Game.Send(() => ARPGNetwork.SendPacket_SellItem(70003, 1)));
 		Assert.DoesNotContain(70003, ARPGNetwork.InventoryItemList);
+	}
+
+	[Fact]
+	public void AReplyThatIsNoObjectFailsItsPacketAndLaterPacketsAreSent()
+	{
+		Game.NewScene();
+		Game.LogIn("network-maintenance");
+		// a server under maintenance answers each packet with a page, gzipped for the DB
+		var probe = new TcpListener(IPAddress.Loopback, 0);
+		probe.Start();
+		string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+		probe.Stop();
+		var listener = new HttpListener();
+		listener.Prefixes.Add(url);
+		listener.Start();
+		new Thread(() =>
+		{
+			try
+			{
+				while (true)
+				{
+					var ctx = listener.GetContext();
+					bool db = new StreamReader(ctx.Request.InputStream).ReadToEnd().Contains("downloadgzipdb");
+					byte[] page = db ? EngineToolsTests.Gzip("<html>maintenance</html>") : Encoding.UTF8.GetBytes("<html>maintenance</html>");
+					ctx.Response.OutputStream.Write(page, 0, page.Length);
+					ctx.Response.Close();
+				}
+			}
+			catch (Exception) { }
+		}) { IsBackground = true }.Start();
+		typeof(ARPGNetwork).GetField("m_ServerURL", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, url);
+		try
+		{
+			Assert.False(Game.Send(() => ARPGNetwork.SendPacket_Login(SystemInfo.deviceName, "none", string.Empty, string.Empty)));
+			Assert.False(Game.Send(ARPGNetwork.SendPacket_DownloadDB));
+		}
+		finally { listener.Stop(); }
+		Assert.True(Game.Send(ARPGNetwork.SendPacket_GameServerURL));
+		Assert.True(Game.Send(ARPGNetwork.SendPacket_TestPing));
 	}
 
 	[Fact]

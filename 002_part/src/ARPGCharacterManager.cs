@@ -459,7 +459,7 @@ public class ARPGCharacterManager
 
         foreach (var p in m_CharacterList)
         {
-            if (_gim == p || p.IsDead() == true || p.IsInvincible() == true || IsRelatedAsEnemy(_gim, p) == false) { continue; }
+            if (_gim == p || p.IsDead() == true || p.IsInvincible() == true || IsRelatedAsAlly(_gim, p) == false) { continue; }
 
             Vector3 v = pos - p.GetPosition();
             v.y = 0;
@@ -996,7 +996,7 @@ public class ARPGCharacterManager
             result.defencePowerBonus += imp.Effect_DefenceBonus;
             result.attackSpeedBonus += imp.Effect_AttackSpeedBonus;
             result.moveSpeedBonus += imp.Effect_MoveSpeedBonus;
-            result.invincible = imp.Effect_InvincibleBonus;
+            result.invincible |= imp.Effect_InvincibleBonus;
         }
 
         return result;

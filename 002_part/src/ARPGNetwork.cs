@@ -63,10 +63,10 @@ public class ARPGNetwork : MonoBehaviour
 	
 	// server url
 	static string m_GDHostingURL=Environment.GetEnvironmentVariable("ARPG_GDHOSTING_URL") ?? "https://googledrive.com/host/GDRIVE_FOLDER_ID_PLACEHOLDER/";
-	static string m_ServerURL="http://gameserver.example/app/mh2u3/core/";
-	static string m_ServerImageURL="http://gameserver.example/app/mh2u3/images/";
-	static string m_ServerPatchURL="http://gameserver.example/app/mh2u3/patch/";
-	public static string DefaultServerURL { get { return "http://gameserver.example/app/mh2u3/core/"; } }
+	static string m_ServerURL="https://gameserver.example/app/mh2u3/core/";
+	static string m_ServerImageURL="https://gameserver.example/app/mh2u3/images/";
+	static string m_ServerPatchURL="https://gameserver.example/app/mh2u3/patch/";
+	public static string DefaultServerURL { get { return "https://gameserver.example/app/mh2u3/core/"; } }
 	public static string GDHostingURL { get { return m_GDHostingURL; } }
 	public static string ServerURL { get { return m_ServerURL; } }
 	public static string ServerImageURL { get { return m_ServerImageURL; } }
@@ -89,7 +89,7 @@ public class ARPGNetwork : MonoBehaviour
 		private set
 		{
 			m_szPassword=value;
-			PlayerPrefs.SetString("PASSWORD_STRING",value);
+			PlayerPrefs.DeleteKey("PASSWORD_STRING");
 		}
 	}
 	// game data
@@ -170,11 +170,11 @@ public class ARPGNetwork : MonoBehaviour
 			byte[] decompressed=ARCompression.Decompress(result_byte);
 			string decompress_str=Encoding.Default.GetString(decompressed);
 			Dictionary<string,object> result=(Dictionary<string,object>)MiniJSON.Json.Deserialize(GetJSONString(decompress_str));
-			if(result.ContainsKey("message"))
+			if(result!=null&&result.ContainsKey("message"))
 			{
 				LatestPacketMessage=(string)result["message"];
 			}
-			if(result[ "result" ].Equals(false))
+			if(result==null||result[ "result" ].Equals(false))
 			{
 				return false;
 			}
@@ -275,7 +275,10 @@ public class ARPGNetwork : MonoBehaviour
 		Dictionary<int,int> hitpoint=new Dictionary<int, int>();
 		foreach(int classid in StagePartyList)
 		{
-			hitpoint.Add(classid,GetCharacter(classid).hitpoint);
+			if(GetCharacter(classid)!=null)
+			{
+				hitpoint.Add(classid,GetCharacter(classid).hitpoint);
+			}
 		}
 		WWWForm parameter=new WWWForm();
 		parameter.AddField("action","defeatstage");
@@ -494,7 +497,15 @@ public class ARPGNetwork : MonoBehaviour
 			if(www.error==null)
 			{
 				Debug.Log("" + m_ListPacket[0].name + " - "+ "???");
-				LatestPacketIsSucceeded=m_ListPacket[0].delegate_func(www.text,www.bytes);
+				try
+				{
+					LatestPacketIsSucceeded=m_ListPacket[0].delegate_func(www.text,www.bytes);
+				}
+				catch(Exception e)
+				{
+					Debug.LogException(e);
+					LatestPacketIsSucceeded=false;
+				}
 				if(LatestPacketIsSucceeded)
 				{
 					m_ListPacket.RemoveAt(0);
@@ -516,6 +527,7 @@ public class ARPGNetwork : MonoBehaviour
 				LatestPacketIsSucceeded=false;
 				LatestPacketMessage="Network connection error!!! [Requires internet accessibility]";
 			}
+			www.Dispose();
 		}
 		
 		m_IsNetworkWorking=false;

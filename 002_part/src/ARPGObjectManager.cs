@@ -61,7 +61,7 @@ public class ARPGObjectManager : MonoBehaviour
                 Debug.LogError("ARPGObjectManager.GetOriginalModel : [" + name + "] not found");
             }
         }
-        return m_OriginalModelList[name];
+        return m_OriginalModelList.ContainsKey(name) ? m_OriginalModelList[name] : null;
     }
 
     public bool SwapWeapon(Transform model, Transform weapon)

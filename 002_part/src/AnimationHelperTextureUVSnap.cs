@@ -75,7 +75,7 @@ public class AnimationHelperTextureUVSnap : AnimationHelperBase
 		int widthCount = 1;
 
 
-		if(UVSnap_X_Count == 0 && UVSnap_Y_Count == 0)
+		if(UVSnap_X_Count == 0 || UVSnap_Y_Count == 0)
 		{	//전체사용
 			widthPer = 1f;
 			heightPer = 1f;

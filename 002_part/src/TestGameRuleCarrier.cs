@@ -121,29 +121,32 @@ public class TestGameRuleCarrier : MonoBehaviour {
 		SerializeObject(item , rule , rule.transform);
 		lst.Add("gamerule" , item);
 		
-		lst.Add("trigger_count" , rule.transform.childCount);
+		int count = 0;
 		for(int i = 0; i < rule.transform.childCount; ++i) {
-			item = new Dictionary<string, object>();
 			Transform tr = rule.transform.GetChild(i);
 			
 			TestTriggerCarrier trigger = tr.GetComponent<TestTriggerCarrier>();
 			if(null != trigger) {
+				item = new Dictionary<string, object>();
 				SerializeObject(item , trigger , trigger.transform);
-				lst.Add("trigger" + i , item);
+				lst.Add("trigger" + count++ , item);
 			}
 			
 			TestPropertyCarrier prop = tr.GetComponent<TestPropertyCarrier>();
 			if(null != prop) {
+				item = new Dictionary<string, object>();
 				SerializeObject(item , prop , prop.transform);
-				lst.Add("trigger" + i , item);
+				lst.Add("trigger" + count++ , item);
 			}
 			
 			TestPathwayCarrier pathway = tr.GetComponent<TestPathwayCarrier>();
 			if(null != pathway) {
+				item = new Dictionary<string, object>();
 				SerializeObject(item , pathway , pathway.transform);
-				lst.Add("trigger" + i , item);
+				lst.Add("trigger" + count++ , item);
 			}
 		}
+		lst.Add("trigger_count" , count);
 		
 		return lst;
 	}
@@ -321,6 +324,8 @@ public class TestGameRuleCarrier : MonoBehaviour {
 			if(waveNextStart >= timeNow) {
 				return true;
 			}
+			wavePrevStart = waveNextStart = m_ListWave[m_ListWave.Count - 1].start;
+			waveCurrent = m_ListWave.Count;
 			
 			for(int i = 0;i < m_ListWave.Count - 1; ++i) {
 				if(m_ListWave[i+1].start <= timeNow) {

@@ -25,6 +25,9 @@ public class TestMeshDetailCarrier : MonoBehaviour {
 			VertexColorMesh = CreateVertexColoredMesh(OriginalMesh , VertexColorBuffer);
 			VertexColorMesh.name = "volatile_" + OriginalMesh.name;
 			
+			if(null == OriginalMaterial) {
+				return;
+			}
 			VertexColorMaterial = new Material[OriginalMaterial.Length];
 			for(int i = 0; i < OriginalMaterial.Length; ++i) {
 				if(null == OriginalMaterial[i]) {

@@ -190,8 +190,10 @@ public class TestStageInfo : MonoBehaviour
 						if( pc2.Contains("nocollision") )
 							if( (bool)pc2.Get("nocollision") == true )
 								continue;
-						MeshRenderer r = pc2.gameObject.GetComponentInChildren<MeshRenderer>();
-						MeshCollider m = r.gameObject.GetComponent<MeshCollider>();
+						MeshFilter mf = pc2.gameObject.GetComponentInChildren<MeshFilter>();
+						if(mf == null)
+							continue;
+						MeshCollider m = mf.gameObject.GetComponent<MeshCollider>();
 						RaycastHit hitinfo;
 						if(	   m.Raycast( rayGround, out hitinfo, 1000f )
 							|| m.Raycast( rayUpward, out hitinfo, 1000f ) )
