@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using MiniJSON;
 using UnityEngine;
@@ -12,12 +13,13 @@ using Xunit;
 public class EngineToolsTests
 {
 	public enum Kind { none, fire, ice }
-	public class Slot { public int id; public float rate; public Kind kind; }
+	public class Slot { public int id; public float rate; public Kind kind; public Slot next; public List<int> marks; }
 	public class Record
 	{
 		public int level; public float speed; public string title; public bool boss; public Kind kind;
 		public List<int> skills = new List<int>(); public List<Kind> resist = new List<Kind>();
 		public Slot[] slots; public Slot main; public Vector3 spot; public Texture icon; public int[] ids; public float[] rates;
+		public Dictionary<string, int> levels = new Dictionary<string, int>();
 	}
 
 	// ---- 1. game database ----
@@ -74,6 +76,7 @@ public class EngineToolsTests
 		var db = ARDBAccess2.CreateDB();
 		Assert.Equal(0f, db.GetDBNumber(30003, "base_hp"));
 		Assert.Null(db.GetDBString(30001, "no_such_column"));
+		Assert.Equal("200", db.GetDBString(30001, "base_hp")); // a number as text
 		Assert.Null(db.GetDBMultiInteger(30003, "normal_skill"));
 		Assert.Equal(Character01.CHARTYPE.none, db.GetDBEnum<Character01.CHARTYPE>(30001, "dead_effect")); // ''
 		Near(40021, db.GetDBNumber(30001, "passive_skill")); // number written as text
@@ -104,8 +107,8 @@ public class EngineToolsTests
 			level = 12, speed = 2.5f, title = "Aron", boss = true, kind = Kind.fire,
 			skills = { 40001, 40011 }, resist = { Kind.ice },
 			slots = new[] { new Slot { id = 1, rate = 0.5f, kind = Kind.ice } },
-			main = new Slot { id = 7, rate = 1.25f }, spot = new Vector3(1, 2, 3), icon = new Texture2D(1, 1),
-			ids = new[] { 3, 4 }, rates = new[] { 0.5f },
+			main = new Slot { id = 7, rate = 1.25f, next = new Slot { id = 9 }, marks = new List<int> { 5 } }, spot = new Vector3(1, 2, 3), icon = new Texture2D(1, 1),
+			ids = new[] { 3, 4 }, rates = new[] { 0.5f }, levels = { { "fire", 2 } },
 		};
 		var dict = ARSerialize.Serialize(src);
 		Assert.Equal("fire", dict["kind"]);
@@ -130,6 +133,9 @@ public class EngineToolsTests
 		Assert.Null(r.icon);
 		Assert.Equal(new[] { 3, 4 }, r.ids);
 		Assert.Equal(new[] { 0.5f }, r.rates);
+		Assert.Equal(9, r.main.next.id); // made where the target holds none
+		Assert.Equal(new[] { 5 }, r.main.marks);
+		Assert.Equal(2, r.levels["fire"]);
 	}
 
 	// ---- 4. GUI image layouts ----
@@ -261,6 +267,17 @@ public class EngineToolsTests
 		ARUtil.FlushImages();
 		Assert.Empty(GL.LastBatchVertices); // drawn once
 
+		// an additive push blends its own frame only
+		var additive = (Material)typeof(ARUtil).GetField("mtlGUIImageAdd", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+		ARUtil.PushImage(new Rect(0, 0, 96, 64), tex, new Rect(0, 0, 1, 1), Color.white, 0, 1, Vector2.zero, true);
+		ARUtil.FlushImages(true);
+		Assert.Same(tex, additive.mainTexture);
+		additive.mainTexture = null;
+		ARUtil.PushImage(new Rect(0, 0, 96, 64), tex);
+		ARUtil.FlushImages(true);
+		Assert.Same(tex, GL.LastBatchTexture);
+		Assert.Null(additive.mainTexture);
+
 		ARUtil.Font1.AddText(new Rect(100, 200, 300, 100), "ab c\nd", Color.red, 1, false);
 		ARUtil.FlushFonts();
 		v = GL.LastBatchVertices; // a, b, c, d from FontImages/GUIText01 (margin 66)
@@ -272,6 +289,12 @@ public class EngineToolsTests
 		XY(GL.LastBatchTexCoords[0], 0, 1);
 		Assert.Equal(Color.red, GL.LastBatchColors[0]);
 		Assert.Equal(256, GL.LastBatchTexture.width);
+
+		// centred, each line is measured as it is drawn: spaces of 5, a wrap at the box's width
+		ARUtil.Font1.AddText(new Rect(100, 200, 40, 100), "a b\nabcde", Color.red, 1, true);
+		ARUtil.FlushFonts();
+		v = GL.LastBatchVertices;
+		Assert.Equal(new[] { 167.5, 188.5, 166, 170 }, new[] { v[0], v[4], v[8], v[20] }.Select(p => Math.Round(p.x * 960, 1)));
 	}
 
 	[Fact]
@@ -443,6 +466,14 @@ public class EngineToolsTests
 		Assert.Same(fx._object, again._object);
 		Assert.True(again._object.activeSelf);
 		Assert.Null(again._object.transform.parent);
+
+		// the pool goes with its manager: after it is destroyed the effect is built anew
+		AREffect.RemoveInstance(again._object.name);
+		UnityEngine.Object.Destroy(GameObject.Find("SystemEffectManager"));
+		Game.Frames(1);
+		var fresh = AREffect.CreateInstance("effect/hit01", Vector3.zero, 0f);
+		Assert.NotSame(fx._object, fresh._object);
+		Assert.True(fresh._object.activeSelf);
 	}
 
 	[Fact]

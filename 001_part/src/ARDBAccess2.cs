@@ -247,7 +247,7 @@ public class ARDBAccess2 : MonoBehaviour
 		//- 	 key : 레이블
 		//- 	item : 몇 번째 열이냐
 		object val							= GetDBValue( ID, column );
-		return (string)val;
+		return ( val == null ) ? null : Convert.ToString( val );
 	}
 	//! 파라미터 분리.
 	public static string[] ParseMultiString( string val, string div = ";" )

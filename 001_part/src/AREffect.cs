@@ -189,7 +189,7 @@ public class AREffect : MonoBehaviour
 			_offset_x = Mathf.Sin((Time.time-_elem._starttime) * 50 * Mathf.PI)*30* Mathf.Max(_elem._duration*0.15f - (Time.time - _elem._starttime),0);
 		}
 
-		_prim_alpha = Mathf.Clamp01(_elem._useScroll ? _elem._duration*1.25f - ((Time.time - _elem._starttime) / _elem._duration) : 1);
+		_prim_alpha = Mathf.Clamp01(_elem._useScroll ? 1.25f - ((Time.time - _elem._starttime) / _elem._duration) : 1);
 		_prim_alpha *= Mathf.Clamp01((1.25f - ((Time.time - _elem._starttime) / _elem._duration))*4);
 
         float chWidth = _elem._chWidth * _scale;
@@ -315,7 +315,7 @@ public class AREffect : MonoBehaviour
             j.Clear();
             j.Play(false);
 			
-            if (_maxTime < j.duration) _maxTime = j.duration + j.startLifetime;
+            if (_maxTime < j.duration + j.startLifetime) _maxTime = j.duration + j.startLifetime;
         }
         AnimationHelperBase[] animationhelpers = obj.GetComponentsInChildren<AnimationHelperBase>();
 
@@ -441,6 +441,7 @@ public class AREffect : MonoBehaviour
     {
         m_EffectClips.Clear();
         m_ImageEffectList.Clear();
+        m_ObjectPool.Clear();
         SetTextureForNumber(ARResource.Load("GUI/UINumber002", typeof(Texture)) as Texture);
     }
     void OnDestroy()

@@ -62,6 +62,7 @@ public class ARGUITextureLoader
                 ARGUITexture obj = list[0];
                 assetname = obj.assetname;
                 url = obj.baseurl + obj.assetname + ".png";
+                if (www != null) www.Dispose();
                 www = new WWW(url);
             }
         }

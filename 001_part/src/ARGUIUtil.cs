@@ -129,6 +129,7 @@ public class ARGUIUtil : MonoBehaviour {
             string filename = Path.GetFileNameWithoutExtension(clmn[1]);
             _image.image = mgr.GetTexture(dirname + "/" + filename);
             _image.assetname = clmn[1];
+            if (_image.image == null) continue;
             _image.width = _image.image.width;
             _image.height = _image.image.height;
             _image.region = new Rect(0.0f, 0.0f, 1.0f, 1.0f);

@@ -122,7 +122,7 @@ public class ARResource : MonoBehaviour
             else
             {
                 item = m_AssetBundleHash[m_wwwURL];
-                item.AB = Instantiate(m_www.assetBundle) as AssetBundle;
+                item.AB = m_www.assetBundle;
                 item.initialized = true;
 
                 Debug.Log("success on downloading : " + m_www.url);
@@ -193,7 +193,7 @@ public class ARResource : MonoBehaviour
 
         if (rm.m_AssetBundleHash.Count <= 0 || rm.m_Initialized == false)
         {
-            rt = UnityEngine.Resources.Load(name);
+            rt = UnityEngine.Resources.Load(name, type);
         }
         else
         {

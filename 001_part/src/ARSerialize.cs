@@ -35,6 +35,7 @@ public class ARSerialize
                     }
                 }
             }
+            dict.Add(fieldname, d);
         }
         else if (o is System.Collections.IList || otype.IsArray == true)
         {
@@ -43,7 +44,11 @@ public class ARSerialize
 
             foreach (object item in (System.Collections.IEnumerable)o)
             {
-                if (item.GetType().IsEnum == true)
+                if (item == null)
+                {
+                    l.Add(null);
+                }
+                else if (item.GetType().IsEnum == true)
                 {
                     l.Add(item.ToString());
                 }
@@ -234,7 +239,7 @@ public class ARSerialize
             return;
         }
 
-        if (o is System.Collections.IDictionary)
+        if (o is System.Collections.IDictionary || typeof(System.Collections.IDictionary).IsAssignableFrom(otype))
         {
             Debug.Log("Underconstruction(only <string,int>) : IDictionary("
                 + otype.FullName + ", " + fieldname + ")");
@@ -257,7 +262,7 @@ public class ARSerialize
             DeserializeArray((List<object>)dict[fieldname], ref o,
                          fieldname, otype);
         }
-        else if (o is System.Collections.IList)
+        else if (o is System.Collections.IList || typeof(System.Collections.IList).IsAssignableFrom(otype))
         {
             DeserializeIList((List<object>)dict[fieldname], ref o,
                          fieldname, otype);
@@ -273,6 +278,10 @@ public class ARSerialize
         else if (otype.IsClass == true ||
                 (otype.IsPrimitive == false && otype.IsValueType == true))
         {
+            if (o == null)
+            {
+                o = Activator.CreateInstance(otype);
+            }
             FieldInfo[] finfos = otype.GetFields(BindingFlags.Public |
                 BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly);
             for (int i = 0; i < finfos.Length; ++i)

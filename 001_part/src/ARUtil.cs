@@ -216,7 +216,7 @@ public class ARUtil : MonoBehaviour {
    			mtlGUIImageAdd.SetPass(0);
 		} else if(( tex!=null )&&( tex.GetType()== typeof(Texture2D) )) {
 			Texture2D ttex = (Texture2D)tex;
-			if(( color.a<1.0f )||( (int)ttex.format | 1) != 0 ||
+			if(( color.a<1.0f )|| ttex.format == TextureFormat.Alpha8 ||
 					ttex.format == TextureFormat.ARGB4444 ||
 					ttex.format == TextureFormat.RGBA32 ||
 					ttex.format == TextureFormat.ARGB32 ||
@@ -473,7 +473,7 @@ public class ARUtil : MonoBehaviour {
 	 			if( isAdditive != false ) {
 					ARUtil.mtlGUIImageAdd.mainTexture = (Texture)ttex;
 	   				ARUtil.mtlGUIImageAdd.SetPass(0);
-				} else if( ( isAlphaBlend != false )||( (int)ttex.format | 1) != 0 ||
+				} else if( ( isAlphaBlend != false )|| ttex.format == TextureFormat.Alpha8 ||
 						ttex.format == TextureFormat.ARGB4444 ||
 						ttex.format == TextureFormat.RGBA32 ||
 						ttex.format == TextureFormat.ARGB32 ||
@@ -505,6 +505,8 @@ public class ARUtil : MonoBehaviour {
 		public void Clear()
 		{
 			usingCount = 0;
+			isAlphaBlend = false;
+			isAdditive = false;
 		}
 	}
 
@@ -588,7 +590,7 @@ public class ARUtil : MonoBehaviour {
 				int lineCount = 0;
 				float lh = post.height;
 				for( int i=0 ; i<target.Length ; i++ ) {
-					if(( bCRreached != false )||(( ax >= ( marginw + rc.xMax*gsw )) && ( count > 0 ))) {
+					if(( bCRreached != false )||(( ax >= rc.width*gsw ) && ( count > 0 ))) {
 						float width = bCRreached?(ax):(rc.width*gsw);
 						maxLineWidth = Mathf.Max( maxLineWidth , width );
 						if( lineCount >= m_LineWidth.Count )
@@ -604,7 +606,7 @@ public class ARUtil : MonoBehaviour {
 					
 					string letter = target.Substring(i , 1);
 					if( letter[0] == ' ' ) {
-						ax += (10.0f)*gsw*scale;
+						ax += (5.0f)*scale;
 					} else if( letter[0] == '\n' ) {
 						bCRreached = true;
 					} else {
@@ -679,7 +681,8 @@ public class ARUtil : MonoBehaviour {
 					if( DiffRect( _Prev.rc , _Next.rc ) ||
 						( _Next.text != _Prev.text ) ||
 						( _Next.color != _Prev.color ) ||
-						( _Next.scale != _Prev.scale )
+						( _Next.scale != _Prev.scale ) ||
+						( _Next.center != _Prev.center )
 						) {
 						bRebuild = true;
 						break;

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, PVRTC_RGBA2 = 31, PVRTC_RGBA4 = 33 }
+    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, PVRTC_RGBA2 = 31, PVRTC_RGBA4 = 33 }
     public enum RenderTextureFormat { Default = 7 }
     public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
     public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3 }
