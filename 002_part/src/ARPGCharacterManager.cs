@@ -894,7 +894,7 @@ public class ARPGCharacterManager
         var ch = GetCharacter(shot.CasterID);
         if (ch == null)
         {
-            UnityEngine.Object.Destroy(shot);
+            UnityEngine.Object.Destroy(shot.gameObject);
             return;
         }
 
@@ -1241,7 +1241,7 @@ public class ARPGCharacterManager
             _gim.GroupID,
             pos.x + (UnityEngine.Random.value * 0.001f),
             pos.z + (UnityEngine.Random.value * 0.001f),
-            _imp.transform.rotation.y);
+            _imp.transform.rotation.eulerAngles.y);
 
         genius.SetBattleFormationOrder(_gim, -1);
         return genius;

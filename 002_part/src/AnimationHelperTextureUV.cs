@@ -70,7 +70,7 @@ public class AnimationHelperTextureUV : AnimationHelperBase
 
 			if(Coordinate_Alpha.keys.Length > 0 )
 			{
-				float time = (m_Time - m_TimeStarted)/Coordinate_Duration;
+				float time = (Coordinate_Duration == 0) ? (m_Time - m_TimeStarted) : (m_Time - m_TimeStarted)/Coordinate_Duration;
 				if(m_CloneMtl.HasProperty("_Color"))
 				{
 					Color OriginalColor = m_CloneMtl.GetColor("_Color");
@@ -89,7 +89,7 @@ public class AnimationHelperTextureUV : AnimationHelperBase
 			}
 				
 		}
-		if(Coordinate_HideAfterDuration 
+		if(Coordinate_HideAfterDuration && Coordinate_Duration != 0
 		&& (m_Time - m_TimeStarted) >=  Coordinate_Duration)
 		{
 			m_Renderer.enabled = false;

@@ -131,7 +131,7 @@ public class AnimationHelperTextureUVSnap : AnimationHelperBase
 
 		if(UVSnap_Alpha.keys.Length > 0 && m_Renderer.enabled )
 		{
-			float time = (m_Time - m_TimeStarted)/UNSnap_Duration;
+			float time = (UNSnap_Duration == 0) ? (m_Time - m_TimeStarted) : (m_Time - m_TimeStarted)/UNSnap_Duration;
 			if(m_CloneMtl.HasProperty("_Color"))
 			{
 				Color OriginalColor = m_CloneMtl.GetColor("_Color");

@@ -2518,6 +2518,7 @@ public class SceneLobby03 : MonoBehaviour {
 				m_DownloadedSuccessfully = false;
 			}
 			Debug.Log("DownloadCustomPacket : 2/2 " + ( m_DownloadedSuccessfully ? string.Empty : _www.error));
+			_www.Dispose ();
 			// @ Delay for LVL
 			float timeStart = Time.time;
 			while( CheckAndroidLVL.IsBusy && Time.time < timeStart + 20.0f ) yield return null;

@@ -125,7 +125,9 @@ public class TestMeshDetailCarrier : MonoBehaviour {
 			newMesh.SetTriangles(cloned , i);
 		}
 		
-		newMesh.RecalculateNormals();
+		if(0 == normals.Length) {
+			newMesh.RecalculateNormals();
+		}
 		return newMesh;
 	}
 	

@@ -32,6 +32,7 @@ public class TestPathwayCarrier : MonoBehaviour {
 		if(m_ListPath.Count <= 0)
 			return;
 		m_ListPath.RemoveAt(m_ListPath.Count - 1);
+		UpdatePathway();
 		return;
 	}
 	

@@ -165,7 +165,7 @@ public class TestStageInfo : MonoBehaviour
 		{
 			for(int z=0; z < GridSizeZ; ++z) for(int x=0; x < GridSizeX; ++x)
 			{
-				Grid[z * GridSizeX + x] = new GridPathFinding.GridInfo();
+				Grid[z * GridSizeX + x] = new GridPathFinding.GridInfo { m_OnPathway = Grid[z * GridSizeX + x].m_OnPathway };
 				Ray rayGround = new Ray(new Vector3(x + 0.5f, -0.1f, z + 0.5f), Vector3.up);
 				Ray rayUpward = new Ray(new Vector3(x + 0.5f, 999.9f, z + 0.5f), Vector3.down);
 				Grid[z * GridSizeX + x].m_BlankGrid = false;

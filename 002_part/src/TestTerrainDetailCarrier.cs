@@ -24,7 +24,7 @@ public class TestTerrainDetailCarrier : MonoBehaviour
 		Vector3[] meshvertices = new Vector3[ meshgrid_x * meshgrid_z ];
 		Vector3[] meshnormals = new Vector3[ meshgrid_x * meshgrid_z ];
 		Vector2[] meshuv = new Vector2[ meshgrid_x * meshgrid_z ];
-		float meshsizemax = Mathf.Max( meshgrid_x, meshgrid_z );
+		float meshsizemax = Mathf.Max( meshsize_x, meshsize_z );
 		Color[] meshcolor = new Color[ meshgrid_x * meshgrid_z ];
 		Vector2 pos = new Vector2(0,0);
 		Vector2 gap = new Vector2(0,0);
