@@ -288,7 +288,7 @@ public class ARSerialize
             {
                 if (finfos[i].IsLiteral == true)
                     continue;
-                object temp = (o == null) ? null : finfos[i].GetValue(o);
+                object temp = finfos[i].GetValue(o);
                 DeserializeRecursive((Dictionary<string, object>)dict[fieldname], ref temp,
                      finfos[i].Name, finfos[i].FieldType);
                 if (finfos[i].FieldType == typeof(System.Int32))

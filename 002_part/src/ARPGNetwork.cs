@@ -275,9 +275,10 @@ public class ARPGNetwork : MonoBehaviour
 		Dictionary<int,int> hitpoint=new Dictionary<int, int>();
 		foreach(int classid in StagePartyList)
 		{
-			if(GetCharacter(classid)!=null)
+			CCharacterData character=GetCharacter(classid);
+			if(character!=null)
 			{
-				hitpoint.Add(classid,GetCharacter(classid).hitpoint);
+				hitpoint.Add(classid,character.hitpoint);
 			}
 		}
 		WWWForm parameter=new WWWForm();
