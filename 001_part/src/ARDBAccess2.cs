@@ -80,7 +80,7 @@ public class ARDBAccess2 : MonoBehaviour
 	 */
 	private string CreateIndex( int classid, object fieldname )
 	{
-		return fieldname.ToString() + "+" + ( (int)( classid / 10000f ) * 10000 ) + "";
+		return fieldname.ToString() + "+" + ( (int)( classid / 10000f ) * 10000 );
 	}
 
 	public void AddDB( string json )
@@ -226,7 +226,7 @@ public class ARDBAccess2 : MonoBehaviour
 		if ( val == null ) return 0.0f;
 		if ( val.GetType() == typeof( System.Int64  ) ) return (float)(Int64 )val;
 		if ( val.GetType() == typeof( System.Double ) ) return (float)(Double)val;
-		if ( val.GetType() == typeof( System.Single ) ) return (float)(Single)val;
+		if ( val.GetType() == typeof( System.Single ) ) return (Single)val;
 		if ( val.GetType() == typeof( int           ) ) return (int         )val;
 		return (float)Convert.ToDouble( val );
 	}
@@ -275,8 +275,7 @@ public class ARDBAccess2 : MonoBehaviour
 		//- 	item : 몇 번째 열이냐
 		object val							= GetDBValue( ID, column );
 		if ( val == null ) return null;
-		string[] p							= ARDBAccess2.ParseMultiString( Convert.ToString( val ), div );
-		return p;
+		return ARDBAccess2.ParseMultiString( Convert.ToString( val ), div );
 	}
 	//! 멀티 숫자 값을 반환한다.
 	public float[] GetDBMultiNumber( int ID, object column, string div = ";" )

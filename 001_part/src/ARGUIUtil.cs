@@ -183,8 +183,8 @@ public class ARGUIUtil : MonoBehaviour {
         TextAsset _json = ARResource.Load(_basedir + _filename + "/_json", typeof(TextAsset)) as TextAsset;
         var _root = MiniJSON.Json.Deserialize(_json.text) as Dictionary<string, object>;
         int _count = (int)(System.Int64)_root["count"];
-        float _rateW = (baseW > 0.0f) ? ((float)baseW / (System.Int64)_root["w"]) : 1.0f;
-        float _rateH = (baseH > 0.0f) ? ((float)baseH / (System.Int64)_root["h"]) : 1.0f;
+        float _rateW = (baseW > 0.0f) ? (baseW / (System.Int64)_root["w"]) : 1.0f;
+        float _rateH = (baseH > 0.0f) ? (baseH / (System.Int64)_root["h"]) : 1.0f;
         for (int i = 0; i < _count; i++)
         {
             var _obj = _root["" + i] as Dictionary<string, object>;
@@ -219,8 +219,8 @@ public class ARGUIUtil : MonoBehaviour {
         if (_json == null) return;
         _root = MiniJSON.Json.Deserialize(_json.text) as Dictionary<string, object>;
         _count = (int)(System.Int64)_root["count"];
-        _rateW = (baseW > 0.0f) ? ((float)baseW / (System.Int64)_root["w"]) : 1.0f;
-        _rateH = (baseH > 0.0f) ? ((float)baseH / (System.Int64)_root["h"]) : 1.0f;
+        _rateW = (baseW > 0.0f) ? (baseW / (System.Int64)_root["w"]) : 1.0f;
+        _rateH = (baseH > 0.0f) ? (baseH / (System.Int64)_root["h"]) : 1.0f;
 
         for (int i = 0; i < _count; ++i)
         {

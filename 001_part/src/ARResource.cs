@@ -157,7 +157,7 @@ public class ARResource : MonoBehaviour
             }
         }
 
-        m_DownloadProgress = (float)(initializedCount +
+        m_DownloadProgress = (initializedCount +
             ((m_www == null) ? 0 : m_www.progress))
             / m_AssetBundleHash.Count;
 
