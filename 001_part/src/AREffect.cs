@@ -36,7 +36,7 @@ public class AREffect : MonoBehaviour
 
     public static void SetTextureForNumber(Texture _tex)
     {
-        AREffect g = GetManager();
+        GetManager();
         m_TextureForNumber = _tex;
     }
 
@@ -45,7 +45,7 @@ public class AREffect : MonoBehaviour
     /// </summary>
     public static void Clear()
     {
-        AREffect g = GetManager();
+        GetManager();
         m_ImageEffectList.Clear();
     }
     #endregion
@@ -53,7 +53,7 @@ public class AREffect : MonoBehaviour
 #region // imageeffect
 	public static void RemoveImageEffect(string _name)
 	{
-        AREffect g = GetManager();
+        GetManager();
 		if(m_ImageEffectList.ContainsKey(_name))
 			m_ImageEffectList.Remove(_name);
 	}
@@ -67,7 +67,7 @@ public class AREffect : MonoBehaviour
     }
     public static void AddImageEffect(string _name, TYPE _type, string _text, float _duration, float _x, float _y, Color col)
     {
-        AREffect g = GetManager();
+        GetManager();
 
         if(m_ImageEffectList.ContainsKey(_name))
             m_ImageEffectList.Remove(_name);
@@ -198,14 +198,14 @@ public class AREffect : MonoBehaviour
 		string _text = _elem._text;
 		bool isMinus = false;
         int getLength = (!isMinus) ? (_elem._text.Length) : (_elem._text.Length - 1);
-        float posx = _elem._y * _h - 0.5f * chHeight * (_h);
+        float posy = _elem._y * _h - 0.5f * chHeight * (_h);
         string listStr = "0123456789 xxaxxAblkxxdxxDCRIxxhxxHxmixtuxTUSMN";
         int usedindex = 0;
-        float posy = _marginw + _elem._x * _w + _offset_x;
+        float posx = _marginw + _elem._x * _w + _offset_x;
 
         if (_elem._alignCenter)
         {
-            posy -= 0.5f * getLength * chWidth * _w;
+            posx -= 0.5f * getLength * chWidth * _w;
         }
 
         for (int i = 0; i < getLength; i++)
@@ -221,29 +221,29 @@ public class AREffect : MonoBehaviour
                 if (numIndex < 10)
                 {
                     usedindex++;
-                    postmp = Screen.height - chHeight * 1 - posx - 190 * _h * ((!_elem._useScroll) ? 0f : (_offset_y / _elem._duration));
-                    ARUtil.PushImage(new Rect(posy, postmp, chWidth * (_w), chHeight * (_h)), 
+                    postmp = Screen.height - chHeight * 1 - posy - 190 * _h * ((!_elem._useScroll) ? 0f : (_offset_y / _elem._duration));
+                    ARUtil.PushImage(new Rect(posx, postmp, chWidth * (_w), chHeight * (_h)), 
                         m_TextureForNumber, 
                         new Rect(numIndex / 10f, 0.66666f, 0.1f, 0.33333f), 
 						new Color(_elem._color.r,_elem._color.g,_elem._color.b,_prim_alpha));
-                    posy += chWidth*0.8f*(_w);
+                    posx += chWidth*0.8f*(_w);
                 }
                 else if (numIndex == 10)
                 { //space
-                    posy += chWidth * _w;
+                    posx += chWidth * _w;
                 }
                 else
                 {
-                    if (usedindex > 0) posy -= 0.2f * chWidth * 10 /9 * _w;
+                    if (usedindex > 0) posx -= 0.2f * chWidth * 10 /9 * _w;
 					usedindex = 0;
                     float localx = ((numIndex - 11) % 9) * 0.33333f * 0.33333f;
                     float localy = 0.66666f - ((numIndex - 11) / 9) / 6f;
-                    postmp = Screen.height - chHeight * 1 - posx - 190 * _h * ((!_elem._useScroll) ? 1f : (_offset_y / _elem._duration));
-                    ARUtil.PushImage(new Rect(posy, postmp + chHeight * 0.6f * _h, chWidth * 10/9 * (_w), chHeight * 0.5f * (_h)), 
+                    postmp = Screen.height - chHeight * 1 - posy - 190 * _h * ((!_elem._useScroll) ? 1f : (_offset_y / _elem._duration));
+                    ARUtil.PushImage(new Rect(posx, postmp + chHeight * 0.6f * _h, chWidth * 10/9 * (_w), chHeight * 0.5f * (_h)), 
                         m_TextureForNumber, 
                         new Rect(localx, localy - 1f / 6, 0.33333f * 0.33333f, 1f / 6),
 						new Color(1,1,1,_prim_alpha));
-                    posy += chWidth * 10 /9 * (_w);
+                    posx += chWidth * 10 /9 * (_w);
                 }
             }
         }
@@ -255,7 +255,7 @@ public class AREffect : MonoBehaviour
     /// </summary>
     public static void ClearInstances()
     {
-        AREffect g = GetManager();
+        GetManager();
 
         foreach (AREffectInstance n in m_EffectClips.Values)
         {
@@ -337,7 +337,7 @@ public class AREffect : MonoBehaviour
     }
     public static AREffectInstance CreateInstance(string _name, Vector3 _position, Quaternion _rotation, float _duration = 0, bool _alignCameraForward = false, AnimationCurve _offsetX = null, AnimationCurve _offsetY = null, Transform _stuckbone = null)
     {
-        AREffect g = GetManager();
+        GetManager();
         int pool_index;
         GameObject gg;
 
@@ -389,18 +389,18 @@ public class AREffect : MonoBehaviour
 
     public static void RemoveInstance(string _name)
     {
-        AREffect g = GetManager();
+        GetManager();
         if (!m_EffectClips.ContainsKey(_name)) return;
-        AREffectInstance xx = m_EffectClips[_name];
+        AREffectInstance instance = m_EffectClips[_name];
 
         EffectPoolItem poolItem = new EffectPoolItem();
-        poolItem.name = xx._name;
-        poolItem.effect = xx._object;
+        poolItem.name = instance._name;
+        poolItem.effect = instance._object;
 
-        ResumeEffectObject(xx._object);
+        ResumeEffectObject(instance._object);
 
-        xx._object.SetActive(false);
-        xx._object.transform.parent = GetManager().transform;
+        instance._object.SetActive(false);
+        instance._object.transform.parent = GetManager().transform;
         m_ObjectPool.Add(poolItem);
         m_EffectClips.Remove(_name);
     }
@@ -408,7 +408,7 @@ public class AREffect : MonoBehaviour
 
 	public static void FlushImages()
 	{
-        AREffect g = GetManager();
+        GetManager();
         foreach (ARImageEffect _elem in m_ImageEffectList.Values)
         {
             if (_elem._starttime + _elem._duration > Time.time) DrawImageEffect(_elem);

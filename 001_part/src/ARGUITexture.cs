@@ -104,7 +104,7 @@ public class ARGUITexture {
     public Motion GetMotion(float time, Motion.TYPE type)
     {
         Motion now = null;
-        Motion old = null;
+        Motion next = null;
         int count = 0;
         float oldkey = -1;
         for (int i = 0; i < motion.Count; ++i)
@@ -129,18 +129,18 @@ public class ARGUITexture {
             if ((type & motion[i]._type) == 0) continue;
 
             oldkey = motion[i]._time;
-            old = motion[i];
+            next = motion[i];
         }
 
         // キー情報無い場合
-        if (now == null && old == null) return null;
+        if (now == null && next == null) return null;
 
         // キー情報片方しか無い
-        if (now == null && old != null) return old;
-        if (now != null && old == null) return now;
+        if (now == null && next != null) return next;
+        if (now != null && next == null) return now;
 
         // キー情報間を線形補間で
-        return Motion.Lerp(now, old, time,
+        return Motion.Lerp(now, next, time,
             ((count % 2) != 0) ? (1.0f / motionCurve) : motionCurve);
     }
 
@@ -182,8 +182,8 @@ public class ARGUITexture {
             _opacity = mot._opacity;
         }
 
-        return new Rect(_posX + 0.5f * (1.0f - _wScale) * (float)width,
-                        _posY + 0.5f * (1.0f - _hScale) * (float)height,
+        return new Rect(_posX + 0.5f * (1.0f - _wScale) * width,
+                        _posY + 0.5f * (1.0f - _hScale) * height,
                         _wScale * width,
                         _hScale * height);
     }

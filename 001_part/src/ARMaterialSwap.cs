@@ -18,13 +18,13 @@ public class ARMaterialSwap : MonoBehaviour {
 
 
     // 外部公開
-    public void SwapMaterial(float duration, Color color, TYPE alphaflow, float alpha) {
+    public void SwapMaterial(float duration, Color color, TYPE type, float alpha) {
         if (_MaterialSwapEnabled && _MaterialSwapStart + _MaterialSwapDuration > Time.time) {
             return;
         }
 
         _MaterialSwapEnabled = true;
-        _MaterialSwapType = alphaflow;
+        _MaterialSwapType = type;
         _MaterialSwapMaxAlphaValue = alpha;
         _MaterialSwapDuration = duration;
         _MaterialSwapStart = Time.time;
@@ -76,10 +76,10 @@ public class ARMaterialSwap : MonoBehaviour {
         }
         if (_MaterialSwapEnabled && _MaterialSwapType == TYPE.BLINK)
         {
-            bool odd = ((int)((Time.time - _MaterialSwapStart) / 0.1f) % 2 == 0);
+            bool even = ((int)((Time.time - _MaterialSwapStart) / 0.1f) % 2 == 0);
             foreach (var sw in _MaterialSwap)
             {
-				if(odd){
+				if(even){
 	                sw._Renderer.sharedMaterial = sw._OriginMaterials;
 				}
 				else{

@@ -34,22 +34,22 @@ public class ARUtil : MonoBehaviour {
         if (Instance != null) return Instance;
 
         GameObject go = GameObject.Find("SystemRenderUtil");
-        ARUtil ovImageResources = null;
+        ARUtil manager = null;
 
         if (go != null){
-            ovImageResources = go.GetComponent<ARUtil>();
+            manager = go.GetComponent<ARUtil>();
             }
 
-        if (go != null && ovImageResources != null) return ovImageResources;
+        if (go != null && manager != null) return manager;
 
         if (go != null) GameObject.Destroy(go);
 
         go = new GameObject("SystemRenderUtil");
         go.AddComponent< ARUtil >();
-        ovImageResources = go.GetComponent<ARUtil>();
-        Instance = ovImageResources;
+        manager = go.GetComponent<ARUtil>();
+        Instance = manager;
         
-        return ovImageResources;
+        return manager;
     }
 
     private void Awake()
@@ -147,7 +147,7 @@ public class ARUtil : MonoBehaviour {
 	public static void DrawImage( Vector2 pos , ARGUITexture tex , bool alignCenter ,
 		float rot = 0 , float scale = 1 )
 	{
-		DrawImage( pos , tex , alignCenter , (Color)Color.white , rot , scale );
+		DrawImage( pos , tex , alignCenter , Color.white , rot , scale );
 	}
 	public static void DrawImage( Vector2 pos , ARGUITexture tex , bool alignCenter ,
 		Color col , float rot = 0 , float scale = 1 )
@@ -222,10 +222,10 @@ public class ARUtil : MonoBehaviour {
 					ttex.format == TextureFormat.ARGB32 ||
 					ttex.format == TextureFormat.PVRTC_RGBA2 ||
 					ttex.format == TextureFormat.PVRTC_RGBA4 ) {
-				mtlGUIImageA.mainTexture = (Texture)tex;
+				mtlGUIImageA.mainTexture = tex;
    				mtlGUIImageA.SetPass(0);
    			} else {
-				mtlGUIImageD.mainTexture = (Texture)tex;
+				mtlGUIImageD.mainTexture = tex;
    				mtlGUIImageD.SetPass(0);
    			}
 		} else if( color.a<1.0f ) {
@@ -471,7 +471,7 @@ public class ARUtil : MonoBehaviour {
 	 		} else if( tex.GetType() == typeof(Texture2D) ) {
 	 			Texture2D ttex = (Texture2D)tex;
 	 			if( isAdditive != false ) {
-					ARUtil.mtlGUIImageAdd.mainTexture = (Texture)ttex;
+					ARUtil.mtlGUIImageAdd.mainTexture = ttex;
 	   				ARUtil.mtlGUIImageAdd.SetPass(0);
 				} else if( ( isAlphaBlend != false )|| ttex.format == TextureFormat.Alpha8 ||
 						ttex.format == TextureFormat.ARGB4444 ||
@@ -479,10 +479,10 @@ public class ARUtil : MonoBehaviour {
 						ttex.format == TextureFormat.ARGB32 ||
 						ttex.format == TextureFormat.PVRTC_RGBA2 ||
 						ttex.format == TextureFormat.PVRTC_RGBA4 ) {
-					ARUtil.mtlGUIImageA.mainTexture = (Texture)ttex;
+					ARUtil.mtlGUIImageA.mainTexture = ttex;
 	   				ARUtil.mtlGUIImageA.SetPass(0);
 	   			} else {
-					ARUtil.mtlGUIImageD.mainTexture = (Texture)ttex;
+					ARUtil.mtlGUIImageD.mainTexture = ttex;
 	   				ARUtil.mtlGUIImageD.SetPass(0);
 	   			}
 			} else {
@@ -582,13 +582,13 @@ public class ARUtil : MonoBehaviour {
 				float	scale = ph.scale;
 				
 				bool bCRreached = false;
-				ARGUITexture post = guiTex;
+				ARGUITexture glyph = guiTex;
 				float ax = 0;
 				float ay = rc.y*gsh;
 				int count = 0;
 				float maxLineWidth = 0;
 				int lineCount = 0;
-				float lh = post.height;
+				float lh = glyph.height;
 				for( int i=0 ; i<target.Length ; i++ ) {
 					if(( bCRreached != false )||(( ax >= rc.width*gsw ) && ( count > 0 ))) {
 						float width = bCRreached?(ax):(rc.width*gsw);
@@ -612,9 +612,9 @@ public class ARUtil : MonoBehaviour {
 					} else {
 						if( !g_FontTexture.ContainsKey(letter) ) continue;
 						
-						post = g_FontTexture[letter];
+						glyph = g_FontTexture[letter];
 						
-						ax += post.width*gsw*scale;
+						ax += glyph.width*gsw*scale;
 						count ++;
 					}
 				}
@@ -639,7 +639,7 @@ public class ARUtil : MonoBehaviour {
 					}
 					
 					string letter = target.Substring(i , 1);
-					post = guiTex;
+					glyph = guiTex;
 					if( letter == " " ) {
 						ax += (5.0f)*scale;
 					} else if( letter[0] == '\n' ) {
@@ -647,11 +647,11 @@ public class ARUtil : MonoBehaviour {
 					} else {
 						if( !g_FontTexture.ContainsKey(letter) ) continue;
 						
-						post = g_FontTexture[letter];
-						PushImage( new Rect( ax , ay , post.width*gsw*scale , post.height*gsh*scale) ,
-							post.image , post.region , color );
+						glyph = g_FontTexture[letter];
+						PushImage( new Rect( ax , ay , glyph.width*gsw*scale , glyph.height*gsh*scale) ,
+							glyph.image , glyph.region , color );
 
-						ax += post.width*gsw*scale;
+						ax += glyph.width*gsw*scale;
 						count ++;
 					}
 				}
