@@ -35,7 +35,7 @@ public class ARPGCharacterManager
 
 
     /// <summary>
-    /// 呼び出しコーラックス情報リスト
+    /// コアックス可能なキャラクターリスト
     /// </summary>
     List<Character01> m_CharacterCanBeCoaxed = new List<Character01>();
 
@@ -49,7 +49,7 @@ public class ARPGCharacterManager
     /// <summary>
     /// 勢力表
     /// </summary>
-    TestGameRuleCarrier.Faction[] m_FactionTable = new TestGameRuleCarrier.Faction[10 * 10];
+    TestGameRuleCarrier.Faction[] m_FactionTable = new TestGameRuleCarrier.Faction[TestGameRuleCarrier.FactionGroupCount * TestGameRuleCarrier.FactionGroupCount];
 
     /// <summary>
     /// 弾キャラクター表（飛んでいる弾キャラクター情報を格納している）
@@ -105,7 +105,7 @@ public class ARPGCharacterManager
     /// <param name="_type"></param>
     public void SetFaction(int a, int d, TestGameRuleCarrier.Faction _type)
     {
-        m_FactionTable[a + (d * 10)] = _type;
+        m_FactionTable[a + (d * TestGameRuleCarrier.FactionGroupCount)] = _type;
     }
 
     /// <summary>
@@ -116,7 +116,7 @@ public class ARPGCharacterManager
     /// <returns></returns>
     public TestGameRuleCarrier.Faction GetFaction(int a, int d)
     {
-        return m_FactionTable[a + (d * 10)];
+        return m_FactionTable[a + (d * TestGameRuleCarrier.FactionGroupCount)];
     }
 
     /// <summary>
@@ -861,7 +861,7 @@ public class ARPGCharacterManager
         else
         {
             var sample = ARPGObjectManager.GetManager().GetOriginalModel(projectile_object_name);
-            obj = (UnityEngine.GameObject)GameObject.Instantiate(sample, samplepos, samplerot * sample.transform.rotation) as UnityEngine.GameObject;
+            obj = (UnityEngine.GameObject)GameObject.Instantiate(sample, samplepos, samplerot * sample.transform.rotation);
         }
 
         var shot = obj.AddComponent<SkillProjectile01>();
@@ -1163,8 +1163,7 @@ public class ARPGCharacterManager
 
             if (caster != null)
             {
-                bool isDead = _gim.IsDead();
-                if (isDead == false)
+                if (_gim.IsDead() == false)
                 {
                     _gim.Heal(heal);
                 }
@@ -1237,14 +1236,14 @@ public class ARPGCharacterManager
             return null;
         }
 
-        Character01 genius = Create(summonclassID,
+        Character01 summoned = Create(summonclassID,
             _gim.GroupID,
             pos.x + (UnityEngine.Random.value * 0.001f),
             pos.z + (UnityEngine.Random.value * 0.001f),
             _imp.transform.rotation.eulerAngles.y);
 
-        genius.SetBattleFormationOrder(_gim, -1);
-        return genius;
+        summoned.SetBattleFormationOrder(_gim, -1);
+        return summoned;
     
     }
 
@@ -1398,13 +1397,13 @@ public class ARPGCharacterManager
         }
     }
 
-    bool IsCharacterRepulsive(Character01 ox, Character01 barrier_ch)
+    bool IsCharacterRepulsive(Character01 ch, Character01 barrier_ch)
     {
-        if (barrier_ch.Type == Character01.CHARTYPE.hero && ox.Type == Character01.CHARTYPE.hero) { return false; }
-        if (barrier_ch.Type == Character01.CHARTYPE.hero && ox.Type == Character01.CHARTYPE.summon) { return true; }
-        if (barrier_ch.Type == Character01.CHARTYPE.summon && ox.Type == Character01.CHARTYPE.hero) { return false; }
-        if (barrier_ch.Type == Character01.CHARTYPE.summon && ox.Type == Character01.CHARTYPE.summon) { return true; }
-        if (ox.Type != Character01.CHARTYPE.hero && ox.IsRigid() != Character01.RIGIDTYPE.DAMAGED && barrier_ch.CharSize >= ox.CharSize) { return true; }
+        if (barrier_ch.Type == Character01.CHARTYPE.hero && ch.Type == Character01.CHARTYPE.hero) { return false; }
+        if (barrier_ch.Type == Character01.CHARTYPE.hero && ch.Type == Character01.CHARTYPE.summon) { return true; }
+        if (barrier_ch.Type == Character01.CHARTYPE.summon && ch.Type == Character01.CHARTYPE.hero) { return false; }
+        if (barrier_ch.Type == Character01.CHARTYPE.summon && ch.Type == Character01.CHARTYPE.summon) { return true; }
+        if (ch.Type != Character01.CHARTYPE.hero && ch.IsRigid() != Character01.RIGIDTYPE.DAMAGED && barrier_ch.CharSize >= ch.CharSize) { return true; }
         if (barrier_ch.IsBuilding() || barrier_ch.IsInvincible()) { return true; }
         if (barrier_ch.Type == Character01.CHARTYPE.boss) { return true; }
         if (barrier_ch.Type == Character01.CHARTYPE.chest) { return true; }
@@ -1427,8 +1426,8 @@ public class ARPGCharacterManager
 
         for (int i = 0; i < m_CharacterList.Count; i++)
         {
-            Character01 ox = m_CharacterList[i];
-            if (ox.IsDead() || ox.IsActive() == false) { continue; }
+            Character01 ch = m_CharacterList[i];
+            if (ch.IsDead() || ch.IsActive() == false) { continue; }
 
             for (int j = i + 1; j < m_CharacterList.Count; j++)
             {
@@ -1436,17 +1435,17 @@ public class ARPGCharacterManager
                 if (barrier_ch.IsDead() || barrier_ch.IsActive() == false) { continue; }
 
                 // キャラクターの重なり判定
-                if ((ox.GetCenterPosition() - barrier_ch.GetCenterPosition()).magnitude < (ox.GetSizeRadius() + barrier_ch.GetSizeRadius()) * 0.5f)
+                if ((ch.GetCenterPosition() - barrier_ch.GetCenterPosition()).magnitude < (ch.GetSizeRadius() + barrier_ch.GetSizeRadius()) * 0.5f)
                 {
-                    Vector3 side = ox.GetPosition() - barrier_ch.GetPosition();
+                    Vector3 side = ch.GetPosition() - barrier_ch.GetPosition();
                     side.y = 0;
                     // 自分と相手の関係による侵入の仕方
 
-                    if (IsCharacterRepulsive(ox, barrier_ch) && !ox.IsUsingTracingWall() && ox.IsPathwayFinished())
+                    if (IsCharacterRepulsive(ch, barrier_ch) && !ch.IsUsingTracingWall() && ch.IsPathwayFinished())
                     {
-                        ox.AddPosition(0.15f * ox.GetRepulsionFactor() * side.normalized, false);
+                        ch.AddPosition(0.15f * ch.GetRepulsionFactor() * side.normalized, false);
                     }
-                    if (IsCharacterRepulsive(barrier_ch, ox) && !barrier_ch.IsUsingTracingWall() && barrier_ch.IsPathwayFinished())
+                    if (IsCharacterRepulsive(barrier_ch, ch) && !barrier_ch.IsUsingTracingWall() && barrier_ch.IsPathwayFinished())
                     {
                         barrier_ch.AddPosition(-0.15f * barrier_ch.GetRepulsionFactor() * side.normalized, false);
                     }

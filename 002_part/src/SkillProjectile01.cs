@@ -333,7 +333,7 @@ public class SkillProjectile01 : MonoBehaviour
         m_ResetExceptionList_Latest = Time.time;
         m_ResetExceptionList_Period = DB.GetDBNumber(SkillID, "reset_period");
 
-        // スピード、位置を初期も化
+        // スピード、位置を初期化
         m_Speed = DB.GetDBNumber(SkillID, "speed");
         m_ShotAngle = DB.GetDBNumber(SkillID, "shotangle");
         m_Gravity = DB.GetDBNumber(SkillID, "gravity");
@@ -411,7 +411,7 @@ public class SkillProjectile01 : MonoBehaviour
             }
         }
 
-        // 刺してる場対象を追跡
+        // 刺してる対象を追跡
         if (null != TargetToStuck)
         {
             m_Position = this.TargetToStuck.position;
@@ -578,8 +578,8 @@ public class SkillProjectile01 : MonoBehaviour
                 }
                 if (null != nextTarget)
                 {
-                    Vector3 nextPos = (nextTarget.position - transform.position).normalized;
-                    Quaternion qua = Quaternion.Euler(0.0f, 180.0f / Mathf.PI * Mathf.Atan2(nextPos.z, -nextPos.x) - 90.0f, 0.0f);
+                    Vector3 nextDir = (nextTarget.position - transform.position).normalized;
+                    Quaternion qua = Quaternion.Euler(0.0f, 180.0f / Mathf.PI * Mathf.Atan2(nextDir.z, -nextDir.x) - 90.0f, 0.0f);
 
                     // パラメータをセット、シーンに追加
                     GameObject shotobj = Instantiate(ARPGObjectManager.GetManager().GetOriginalModel(DB.GetDBString(CasterSkill, "projectileobject")), nextpos, qua) as GameObject;
