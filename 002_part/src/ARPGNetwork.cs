@@ -130,10 +130,10 @@ public class ARPGNetwork : MonoBehaviour
 	{
 		Func<string,byte[],bool> func=delegate( string result_str, byte[] result_byte )
 		{
-			string[] actionList=ARDBAccess2.ParseMultiString(result_str,";");
-			m_ServerURL=actionList[0]+"core/";
-			m_ServerImageURL=actionList[0]+"images/";
-			m_ServerPatchURL=actionList[0]+"patch/";
+			string[] serverAddressList=ARDBAccess2.ParseMultiString(result_str,";");
+			m_ServerURL=serverAddressList[0]+"core/";
+			m_ServerImageURL=serverAddressList[0]+"images/";
+			m_ServerPatchURL=serverAddressList[0]+"patch/";
 			return true;
 		};
 		PushPacket("gameserverurl","Connecting to server...",null,func,GDHostingURL+"test12releaseu3svraddr.html");

@@ -179,8 +179,8 @@ public class SceneLobby03 : MonoBehaviour {
 		}
 		ApplyPreservedUIScene( ARPGNetwork.LatestPacketIsSucceeded );
 		string LatestPacketMessage = ARPGNetwork.LatestPacketMessage;
-		if (m_MessageBox.text != (string)LatestPacketMessage ) {
-			m_MessageBox.text = (string)LatestPacketMessage;
+		if (m_MessageBox.text != LatestPacketMessage ) {
+			m_MessageBox.text = LatestPacketMessage;
 		}
 		
 		if (null != ARPGNetwork.LatestPacketMessage && ARPGNetwork.LatestPacketMessage.Length > 0 ) {
@@ -262,7 +262,7 @@ public class SceneLobby03 : MonoBehaviour {
 			// Turn off previos window
 			m_WindowPresent.gameObject.SetActive (false);
 			m_WindowPresent.parent.gameObject.SetActive (false);
-			StartExistCoroutine("HideWindow_" + (m_WindowPresent.name as string).ToLower());
+			StartExistCoroutine("HideWindow_" + m_WindowPresent.name.ToLower());
 			m_WindowPresent = null;
 		}
 		m_ListWindowPrevious.Clear ();
@@ -275,14 +275,14 @@ public class SceneLobby03 : MonoBehaviour {
 			ShowLobbyTutorial(null, false);
 			m_WindowPresent.gameObject.SetActive (false);
 			m_WindowPresent.parent.gameObject.SetActive (false);
-			StartExistCoroutine("HideWindow_" + (m_WindowPresent.name as string).ToLower());
+			StartExistCoroutine("HideWindow_" + m_WindowPresent.name.ToLower());
 		}
 		m_WindowPresent = m_ListWindowPrevious[m_ListWindowPrevious.Count-1];
 		m_ListWindowPrevious.RemoveAt (m_ListWindowPrevious.Count-1);
 		// Turn on of current window
 		m_WindowPresent.parent.gameObject.SetActive(true);
 		m_WindowPresent.gameObject.SetActive(true);
-		StartExistCoroutine("ShowWindow_" + (m_WindowPresent.name as string).ToLower());
+		StartExistCoroutine("ShowWindow_" + m_WindowPresent.name.ToLower());
 		return true;
 	}
 	void PreserveChangeUIScene(string newPanelName) {
@@ -333,15 +333,15 @@ public class SceneLobby03 : MonoBehaviour {
 			if (bSavePrevPage) {
 				m_ListWindowPrevious.Add (m_WindowPresent);
 			}
-			StartExistCoroutine("HideWindow_" + (m_WindowPresent.name as string).ToLower());
+			StartExistCoroutine("HideWindow_" + m_WindowPresent.name.ToLower());
 		}
 		
 		if (null != newPanel) {
 			// Turn on of current window
-			m_WindowPresent = newPanel as Transform;
+			m_WindowPresent = newPanel;
 			m_WindowPresent.parent.gameObject.SetActive(true);
 			m_WindowPresent.gameObject.SetActive(true);
-			StartExistCoroutine("ShowWindow_" + (m_WindowPresent.name as string).ToLower());
+			StartExistCoroutine("ShowWindow_" + m_WindowPresent.name.ToLower());
 			
 		} else if(null != m_WindowPresent) {
 			m_WindowPresent.gameObject.SetActive(false);
@@ -365,9 +365,9 @@ public class SceneLobby03 : MonoBehaviour {
 			newPanel.parent.gameObject.SetActive(true);
 			newPanel.gameObject.SetActive(bShow);
 			if (bShow) {
-				StartExistCoroutine("ShowWindow_" + (newPanel.name as string).ToLower());
+				StartExistCoroutine("ShowWindow_" + newPanel.name.ToLower());
 			} else {
-				StartExistCoroutine("HideWindow_" + (newPanel.name as string).ToLower());
+				StartExistCoroutine("HideWindow_" + newPanel.name.ToLower());
 			}
 			newPanel.gameObject.SetActive (bShow);
 		} 
@@ -699,8 +699,8 @@ public class SceneLobby03 : MonoBehaviour {
 			var listitem = ARPGNetwork.GetCharacter( classid );
 			ChangeWidgetText( FindWidget<Transform>("hero" + (it+1) + "/level_text") as Transform, (null != listitem)? listitem.level.ToString(): string.Empty);
 			ChangeWidgetDBText( FindWidget<Transform>("hero" + (it+1) + "/name_text") as Transform, classid, "name" + OptionLanguageSurfix);
-			var car1 = ARPGNetwork.GetCharacter(classid);
-			float fac = (float)(car1.experience - car1.exp_present_level) / (float)Mathf.Max(1,(car1.exp_next_level - car1.exp_present_level));
+			var hero = ARPGNetwork.GetCharacter(classid);
+			float fac = (float)(hero.experience - hero.exp_present_level) / (float)Mathf.Max(1,(hero.exp_next_level - hero.exp_present_level));
 			var exp_slider1 = FindWidget<Slider>("hero" + (it+1) + "/exp_slider") as Slider;
 			if (null != exp_slider1) {
 				exp_slider1.value = fac;
@@ -713,8 +713,8 @@ public class SceneLobby03 : MonoBehaviour {
 			var equip = FindWidget<RectTransform>( "summon" + (it+1) + "/selected" ) as RectTransform ;
 			equip.localScale = ARPGNetwork.IsPartyMember( classid )? Vector3.one: Vector3.zero;
 			ChangeIconImage("summon" + (it+1) + "/icon", classid);
-			var cas2 = ARPGNetwork.GetCharacter( classid );
-			ChangeWidgetText( FindWidget<Transform>("summon" + (it+1) + "/level_text") as Transform, (null != cas2)? cas2.level.ToString(): string.Empty);
+			var summon = ARPGNetwork.GetCharacter( classid );
+			ChangeWidgetText( FindWidget<Transform>("summon" + (it+1) + "/level_text") as Transform, (null != summon)? summon.level.ToString(): string.Empty);
 			ChangeWidgetDBText( FindWidget<Transform>("summon" + (it+1) + "/name_text") as Transform, classid, "name" + OptionLanguageSurfix);
 			var cs2 = ARPGNetwork.GetCharacter(classid);
 			float fac = (float)(cs2.experience - cs2.exp_present_level) / (float)Mathf.Max(1,(cs2.exp_next_level - cs2.exp_present_level));
@@ -1478,11 +1478,11 @@ public class SceneLobby03 : MonoBehaviour {
 		ChangeWidgetDBText( "slot_weapon/name_text", ARPGNetwork.GetCharacterEquip(hero_classid, ARPGNetwork.EQUIPMENT.WEAPON), "name" + OptionLanguageSurfix);
 
 		// @ Skill information
-		var skill_list5 = ARPGNetwork.GetCharacterSkill(hero_classid);
-		ChangeIconImage ( "status_skill1/icon", (skill_list5.Length>0)? skill_list5[0]: 0 );
-		ChangeWidgetText( "status_skill1/name_text", (skill_list5.Length>0)? DB.GetDBString(skill_list5[0], "name" + OptionLanguageSurfix): string.Empty );
-		ChangeIconImage ( "status_skill2/icon", (skill_list5.Length>1)? skill_list5[1]: 0 );
-		ChangeWidgetText( "status_skill2/name_text", (skill_list5.Length>1)? DB.GetDBString(skill_list5[1], "name" + OptionLanguageSurfix): string.Empty );
+		var hero_skills = ARPGNetwork.GetCharacterSkill(hero_classid);
+		ChangeIconImage ( "status_skill1/icon", (hero_skills.Length>0)? hero_skills[0]: 0 );
+		ChangeWidgetText( "status_skill1/name_text", (hero_skills.Length>0)? DB.GetDBString(hero_skills[0], "name" + OptionLanguageSurfix): string.Empty );
+		ChangeIconImage ( "status_skill2/icon", (hero_skills.Length>1)? hero_skills[1]: 0 );
+		ChangeWidgetText( "status_skill2/name_text", (hero_skills.Length>1)? DB.GetDBString(hero_skills[1], "name" + OptionLanguageSurfix): string.Empty );
 
 		ChangeIconImage ( "panel3/equip_selected_icon", m_EquipLatest );
 		ChangeWidgetText( "panel3/equip_name_text", DB.GetDBString(m_EquipLatest, "name" + OptionLanguageSurfix) );
@@ -1594,7 +1594,7 @@ public class SceneLobby03 : MonoBehaviour {
 		}
 		if (! ARPGNetwork.IsNetworkBusy && m_ButtonInputLatest.name == "btn_wearbest") {
 			List<int> equiplist = new List<int>();
-			for (int it=0; it<6; it++) {
+			for (int it=0; it<(int)ARPGNetwork.EQUIPMENT.MAXCOUNT; it++) {
 				int best_equip = FindBetterEquipment (hero_classid, (ARPGNetwork.EQUIPMENT)it);
 				if (best_equip > 0) { equiplist.Add(best_equip); }
 			}
@@ -1608,7 +1608,7 @@ public class SceneLobby03 : MonoBehaviour {
 		}
 		if (! ARPGNetwork.IsNetworkBusy && m_ButtonInputLatest.name == "btn_wearoff") {
 			List<int> equiplist = new List<int>();
-			for (int it=0; it<6; it++) {
+			for (int it=0; it<(int)ARPGNetwork.EQUIPMENT.MAXCOUNT; it++) {
 				int equipnow = ARPGNetwork.GetCharacterEquip(hero_classid, (ARPGNetwork.EQUIPMENT)it);
 				if( equipnow > 0 ) { equiplist.Add(equipnow); }
 			}
@@ -1732,11 +1732,11 @@ public class SceneLobby03 : MonoBehaviour {
 		ChangeWidgetDBText( "slot_weapon/name_text", ARPGNetwork.GetCharacterEquip(hero_classid, ARPGNetwork.EQUIPMENT.WEAPON), "name" + OptionLanguageSurfix);
 
 		// @ Skill information
-		var skill_list5 = ARPGNetwork.GetCharacterSkill(hero_classid);
-		ChangeIconImage ( "status_skill1/icon", (skill_list5.Length>0)? skill_list5[0]: 0 );
-		ChangeWidgetText( "status_skill1/name_text", (skill_list5.Length>0)? DB.GetDBString(skill_list5[0], "name" + OptionLanguageSurfix): string.Empty );
-		ChangeIconImage ( "status_skill2/icon", (skill_list5.Length>1)? skill_list5[1]: 0 );
-		ChangeWidgetText( "status_skill2/name_text", (skill_list5.Length>1)? DB.GetDBString(skill_list5[1], "name" + OptionLanguageSurfix): string.Empty );
+		var hero_skills = ARPGNetwork.GetCharacterSkill(hero_classid);
+		ChangeIconImage ( "status_skill1/icon", (hero_skills.Length>0)? hero_skills[0]: 0 );
+		ChangeWidgetText( "status_skill1/name_text", (hero_skills.Length>0)? DB.GetDBString(hero_skills[0], "name" + OptionLanguageSurfix): string.Empty );
+		ChangeIconImage ( "status_skill2/icon", (hero_skills.Length>1)? hero_skills[1]: 0 );
+		ChangeWidgetText( "status_skill2/name_text", (hero_skills.Length>1)? DB.GetDBString(hero_skills[1], "name" + OptionLanguageSurfix): string.Empty );
 		
 		// @ Money
 		ChangeWidgetText( "money_text", "" + (ARPGNetwork.MoneySilver - GetSpentMoneyToUpgradePassiveSkill_ForUI(hero_classid)) + "");
@@ -2050,11 +2050,11 @@ public class SceneLobby03 : MonoBehaviour {
 				int selected_stageid = ARPGNetwork.GetStageClassID(_mapIndex, it, 0);
 				Transform point = FindTransform( tr, name );
 				point.gameObject.SetActive( nowStage >= selected_stageid );
-				var matButton = this.FindWidget<RawImage>( tr, name ) as RawImage;
+				var point_img = this.FindWidget<RawImage>( tr, name ) as RawImage;
 				if (nowStage == selected_stageid) {
-					matButton.texture = pointC.texture; 
+					point_img.texture = pointC.texture; 
 				} else if(nowStage < selected_stageid) {
-					matButton.texture = pointB.texture;
+					point_img.texture = pointB.texture;
 				}
 			}
 		}
@@ -2252,7 +2252,7 @@ public class SceneLobby03 : MonoBehaviour {
 			}
 		}		
 		GameObject model = ARPGObjectManager.GetManager().GetOriginalModel( DB.GetDBString(classid, "model_id") ) ;
-		var hero = Character01.CreateCharacter(model, name ) as ARMaterialSwap;
+		var hero = Character01.CreateCharacter(model, name );
 		hero.transform.parent = cameraRoot.transform;
 		Character01.CHARSIZE char_size = DB.GetDBEnum<Character01.CHARSIZE>(classid, "char_size");
 		float origin_scale = DB.GetDBNumber(classid, "scale_base") * 0.01f;
@@ -2261,7 +2261,7 @@ public class SceneLobby03 : MonoBehaviour {
 		if (weapon_classid > 0) {
 			ARPGObjectManager.GetManager().SwapWeapon(hero.transform, DB, weapon_classid);
 		}
-		Renderer[] renders = hero.gameObject.GetComponentsInChildren<Renderer>(true) as Renderer[];
+		Renderer[] renders = hero.gameObject.GetComponentsInChildren<Renderer>(true);
 		foreach (Renderer rend in renders) { rend.enabled = bVisible; }
 		hero.gameObject.GetComponent<Animation>().Play();
 		return hero.gameObject;
@@ -2273,7 +2273,7 @@ public class SceneLobby03 : MonoBehaviour {
 			bool bVisible = (null != char_list && char_list.Contains(cameraRoot.transform.GetChild(it).name));
 			GameObject obj = cameraRoot.transform.GetChild(it).gameObject;
 			if (null == obj || null != obj.GetComponent<Light>()) continue;
-			Renderer[] renders = obj.GetComponentsInChildren<Renderer>(true) as Renderer[];
+			Renderer[] renders = obj.GetComponentsInChildren<Renderer>(true);
 			foreach (Renderer rend in renders) { rend.enabled = bVisible; }
 			if (! bVisible) {
 				obj.transform.rotation = Quaternion.Euler(0f, 0f, 0f);
@@ -2374,9 +2374,9 @@ public class SceneLobby03 : MonoBehaviour {
 	}
 	void AddPassiveSkillUpgrade_ForUI(int char_classid, int skillID) {
 		int inuiMoney = GetSpentMoneyToUpgradePassiveSkill_ForUI(char_classid);
-		int accountMoney = (GetPassiveSkillLevel_ForUI( char_classid, skillID ) * UnitMoney_For_Upgrade_PassiveSkill);
+		int upgradeMoney = (GetPassiveSkillLevel_ForUI( char_classid, skillID ) * UnitMoney_For_Upgrade_PassiveSkill);
 
-		if (ARPGNetwork.MoneySilver >= accountMoney + inuiMoney) {
+		if (ARPGNetwork.MoneySilver >= upgradeMoney + inuiMoney) {
 			if (m_PassiveSkillUIBuffer.ContainsKey(skillID)) {
 				m_PassiveSkillUIBuffer[skillID]++;
 			} else {
@@ -2499,7 +2499,7 @@ public class SceneLobby03 : MonoBehaviour {
 			WWW _www = new WWW( ARPGNetwork.ServerURL + "json/_gamerule.bin.txt");
 			yield return _www;
 			if (_www.isDone && _www.error == null) {
-				PlayerPrefs.SetString( "PACKET_GAMERULE", System.Text.Encoding.ASCII.GetString( ARCompression.Decompress(_www.bytes as byte[]) ) );
+				PlayerPrefs.SetString( "PACKET_GAMERULE", System.Text.Encoding.ASCII.GetString( ARCompression.Decompress(_www.bytes) ) );
 			} else {
 				var json_db = Resources.Load<TextAsset>("textasset/_gamerule");
 				if (null != json_db && json_db.text.Length > 5) {
