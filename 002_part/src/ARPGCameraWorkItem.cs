@@ -28,15 +28,15 @@ public class ARPGCameraWorkItem
 	
     public static ARPGCameraWorkItem Create(Transform parent, string anim_path, string bone_body, string bone_lookat)
     {
-        ARPGCameraWorkItem cat = new ARPGCameraWorkItem();
-		cat.Parent = parent;
-        cat.CameraAnimation = (GameObject)GameObject.Instantiate(ARResource.Load(anim_path, typeof(GameObject))) as GameObject;
+        ARPGCameraWorkItem item = new ARPGCameraWorkItem();
+		item.Parent = parent;
+        item.CameraAnimation = (GameObject)GameObject.Instantiate(ARResource.Load(anim_path, typeof(GameObject)));
 		Debug.Log("ARPGCameraWorkItem.Create : ARResource.Load called");
-		cat.CameraBody = FindTransform( cat.CameraAnimation.transform, bone_body );
-		cat.CameraLookAt = FindTransform( cat.CameraAnimation.transform, bone_lookat );
-        cat.TimeStart = Time.time;
-		cat.Duration = cat.CameraAnimation.GetComponent<Animation>().clip.length;
-        return cat;
+		item.CameraBody = FindTransform( item.CameraAnimation.transform, bone_body );
+		item.CameraLookAt = FindTransform( item.CameraAnimation.transform, bone_lookat );
+        item.TimeStart = Time.time;
+		item.Duration = item.CameraAnimation.GetComponent<Animation>().clip.length;
+        return item;
     }
 	
     public void Update(Camera cam)

@@ -47,14 +47,14 @@ public class ARPGObjectManager : MonoBehaviour
     {
         if (false == m_OriginalModelList.ContainsKey(name))
         {
-            Object pfb = ARResource.Load(name, typeof(GameObject)) as GameObject;
+            GameObject pfb = ARResource.Load(name, typeof(GameObject)) as GameObject;
 
             if( pfb == null )
                 pfb = ARResource.Load("models/bossmob01", typeof(GameObject)) as GameObject;
 
             if (pfb != null)
             {
-                m_OriginalModelList.Add(name, (GameObject)pfb);
+                m_OriginalModelList.Add(name, pfb);
             }
             else
             {
@@ -104,7 +104,7 @@ public class ARPGObjectManager : MonoBehaviour
         Transform weapon = null;
         if (weaponmodelid > 0)
         {
-            string weaponmodel = ((string)DB.GetDBString(weaponmodelid, "model_id"))?.ToLower();
+            string weaponmodel = DB.GetDBString(weaponmodelid, "model_id")?.ToLower();
             ARPGMotionEvent am = model.gameObject.GetComponent<ARPGMotionEvent>();
             if (null != weaponmodel && weaponmodel.Length > 0 && null != am && am.m_ListAttachmentObject.Count > 0)
             {
@@ -147,9 +147,9 @@ public class ARPGObjectManager : MonoBehaviour
 
     public void UnloadBGObject()
     {
-        foreach (BGItem pfb in m_BGList.Values)
+        foreach (BGItem bg in m_BGList.Values)
         {
-            pfb.BG.SetActive(false);
+            bg.BG.SetActive(false);
         }
     }
 
@@ -172,31 +172,31 @@ public class ARPGObjectManager : MonoBehaviour
         {
             if (m_BGList.Count >= 2)
             {
-                string longuies = string.Empty;
+                string longestUnused = string.Empty;
                 float intervaltime = 0.0f;
 
                 foreach (BGItem bg in m_BGList.Values)
                 {
                     if (intervaltime < (Time.time - bg.LatestUsed))
                     {
-                        longuies = bg.assetname;
+                        longestUnused = bg.assetname;
                         intervaltime = (Time.time - bg.LatestUsed);
                     }
                 }
 
-                if (longuies.Length > 0)
+                if (longestUnused.Length > 0)
                 {
-                    GameObject.DestroyImmediate(m_BGList[longuies].BG);
+                    GameObject.DestroyImmediate(m_BGList[longestUnused].BG);
                     System.GC.Collect();
 
-                    m_BGList.Remove(longuies);
+                    m_BGList.Remove(longestUnused);
                 }
             }
         }
 
-        foreach (BGItem pfb in m_BGList.Values)
+        foreach (BGItem bg in m_BGList.Values)
         {
-            pfb.BG.SetActive(false);
+            bg.BG.SetActive(false);
         }
 
         if (create)

@@ -94,8 +94,7 @@ public class ARPGTextMesh : MonoBehaviour
             GameObject newMeshObject = (GameObject)GameObject.Instantiate(
                 Instance.m_TextMeshOriginal["" + numberList[i]],
                 new Vector3(_space, 0, 0),
-                Quaternion.Euler(-90, 0, 0))
-                as GameObject;
+                Quaternion.Euler(-90, 0, 0));
 
             newMeshObject.GetComponent<Renderer>().sharedMaterial = material01;
 
@@ -107,8 +106,7 @@ public class ARPGTextMesh : MonoBehaviour
             GameObject newMeshObjectTwo = (GameObject)GameObject.Instantiate(
                 Instance.m_TextMeshOriginal["" + numberList[i]],
                 new Vector3(_space, 0, 0),
-                Quaternion.Euler(-90, 0, 0))
-                as GameObject;
+                Quaternion.Euler(-90, 0, 0));
 
 			newMeshObjectTwo.GetComponent<Renderer>().sharedMaterial = material02;
 
@@ -322,8 +320,8 @@ public class ARPGTextMesh : MonoBehaviour
 
                 if (Camera.current != null)
                 {
-                    Vector3 controllerScreenPosition = Camera.current.WorldToScreenPoint(_position);
-                    ARUtil.DrawImage(new Vector2(controllerScreenPosition.x, Screen.height - controllerScreenPosition.y), m_TextureForStatus[item.text], true);
+                    Vector3 screenPosition = Camera.current.WorldToScreenPoint(_position);
+                    ARUtil.DrawImage(new Vector2(screenPosition.x, Screen.height - screenPosition.y), m_TextureForStatus[item.text], true);
                 }
             }
         }

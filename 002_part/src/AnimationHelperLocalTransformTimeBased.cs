@@ -76,19 +76,19 @@ public class AnimationHelperLocalTransformTimeBased : AnimationHelperBase
 			return;
 		}
 			
-		float normalizedTime = (m_Time - m_TimeStarted);
-		float x = PositionX.Evaluate(normalizedTime);
-		float y = PositionY.Evaluate(normalizedTime);
-		float z = PositionZ.Evaluate(normalizedTime);
+		float elapsed = (m_Time - m_TimeStarted);
+		float x = PositionX.Evaluate(elapsed);
+		float y = PositionY.Evaluate(elapsed);
+		float z = PositionZ.Evaluate(elapsed);
 		
 		
-		float rX = RotationX.Evaluate(normalizedTime);
-		float rY = RotationY.Evaluate(normalizedTime);
-		float rZ = RotationZ.Evaluate(normalizedTime);
+		float rX = RotationX.Evaluate(elapsed);
+		float rY = RotationY.Evaluate(elapsed);
+		float rZ = RotationZ.Evaluate(elapsed);
 		
-		float sX = ScaleX.length>0? ScaleX.Evaluate(normalizedTime) : 1f;
-		float sY = ScaleY.length>0? ScaleY.Evaluate(normalizedTime) : 1f;
-		float sZ = ScaleZ.length>0? ScaleZ.Evaluate(normalizedTime) : 1f;
+		float sX = ScaleX.length>0? ScaleX.Evaluate(elapsed) : 1f;
+		float sY = ScaleY.length>0? ScaleY.Evaluate(elapsed) : 1f;
+		float sZ = ScaleZ.length>0? ScaleZ.Evaluate(elapsed) : 1f;
 		
 		transform.localPosition = m_position+new Vector3(x,y,z);
 		if (!Billboard && !BillboardVertical)

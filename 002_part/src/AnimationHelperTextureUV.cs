@@ -63,10 +63,10 @@ public class AnimationHelperTextureUV : AnimationHelperBase
 		}
 		if((Coordinate_Duration == 0 || (m_Time - m_TimeStarted) <  Coordinate_Duration))
 		{
-			Vector2 OriginalOffset = m_CloneMtl.mainTextureOffset;
-			OriginalOffset.x = (OriginalOffset.x + Coordinate_X_Speed*m_TimeDelta)%1f;
-			OriginalOffset.y = (OriginalOffset.y + Coordinate_Y_Speed*m_TimeDelta)%1f;
-			m_CloneMtl.mainTextureOffset = OriginalOffset;
+			Vector2 offset = m_CloneMtl.mainTextureOffset;
+			offset.x = (offset.x + Coordinate_X_Speed*m_TimeDelta)%1f;
+			offset.y = (offset.y + Coordinate_Y_Speed*m_TimeDelta)%1f;
+			m_CloneMtl.mainTextureOffset = offset;
 
 			if(Coordinate_Alpha.keys.Length > 0 )
 			{

@@ -58,7 +58,6 @@ public class TestGameRuleCarrier : MonoBehaviour {
 	
 	public WaveInfo CreateWaveInfo() {
 		
-		int index = 0;
 		WaveInfo info = new WaveInfo();
 		if(0 >= m_ListSpawn.Length) {
 			return info;
@@ -79,7 +78,6 @@ public class TestGameRuleCarrier : MonoBehaviour {
 					item.start = m_ListSpawn[i].TimeToStart;
 					item.finish = Mathf.Max(item.finish , m_ListSpawn[i].TimeToFinish);
 					item.spawntype = (TestGameRuleCarrier.SpawnInfo.TYPE) Mathf.Max((int)item.spawntype , (int) m_ListSpawn[i].SpawnType);
-					++index;
 				}
 			}
 			
@@ -434,7 +432,7 @@ public class TestGameRuleCarrier : MonoBehaviour {
 
 		public bool SetNextConversation()
 		{
-			// number of converation continue
+			// number of conversation continue
 			++m_ConversationProgress;
 			return m_ConversationProgress < m_ConvDetail.Count;
 		}

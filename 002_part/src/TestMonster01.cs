@@ -24,9 +24,8 @@ public class TestMonster01 : MonoBehaviour {
 	}
 
 	void Update () {
-		float deltatime = Time.deltaTime;
 		
-		m_position += deltatime * 5f;
+		m_position += Time.deltaTime * 5f;
 		if(m_position > m_Pathway.GetLastProgress()) {
 			m_position -= m_Pathway.GetLastProgress();
 		}

@@ -91,14 +91,13 @@ public class TestStageInfo : MonoBehaviour
 	
 	public	bool	IsOpenPlace( Vector3 pos )
 	{
-		bool	open = true;
 		int x = (int)(pos.x);
 		int z = (int)(pos.z);
 		if(x >=GridSizeX || z>=GridSizeZ)
 			return false;
 		if(x<0 || z<0)
 			return false;
-		return Grid[ z*GridSizeX+x ].m_Movable == open;
+		return Grid[ z*GridSizeX+x ].m_Movable;
 	}
 	
 	public	float	GetNearestClosedPlace( Vector3 pos, int itcount=5 )
